@@ -65,6 +65,12 @@ public class Channel
     [JsonIgnore]
     public string? AvatarUrl { get; set; }
 
+    /// <summary>De qual plataforma o canal veio: ChannelStore.Twitch ou ChannelStore.Kick.</summary>
+    [JsonIgnore]
+    public string Plataforma { get; init; } = "twitch";
+    [JsonIgnore]
+    public bool EhTwitch => Plataforma == "twitch";
+
     /// <summary>Plano vindo do servidor: ferro, prata ou ouro.</summary>
     [JsonIgnore]
     public string Plan { get; set; } = "ferro";

@@ -16,6 +16,7 @@ public partial record InventoryItem(
     /// An item counts as expired at the exact expiry instant. With no ExpiresAt it never expires.
     /// </summary>
     public bool Vencido => ExpiresAt is { } limite && limite <= DateTimeOffset.UtcNow;
+    public bool Usado => UsedAt is not null;
     public bool Disponivel => !Usado && !Vencido;
     /// <summary>
     /// Null once the item has expired or has no expiry. It reads UtcNow twice, so the result can be

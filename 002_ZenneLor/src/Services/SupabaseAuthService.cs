@@ -38,6 +38,10 @@ public class SupabaseAuthService
 
     public static bool NoApp { get; set; }
 
+    // Ganchos do app desktop: protegem a sessão guardada antes de gravar e a abrem ao ler.
+    public static Func<string, string>? ProtegerSessao { get; set; }
+    public static Func<string, string>? AbrirSessao { get; set; }
+
     private async Task RegistrarAcessoAsync()
     {
         try
@@ -86,6 +90,7 @@ public class SupabaseAuthService
         var raw = await _js.InvokeAsync<string?>("appStorage.get", SessionKey);
         if (string.IsNullOrWhiteSpace(raw))
             return;
+        raw = AbrirSessao?.Invoke(raw) ?? raw;
 
         try
         {
@@ -204,12 +209,18 @@ public class SupabaseAuthService
         [property: JsonPropertyName("access_token")] string AccessToken,
         [property: JsonPropertyName("refresh_token")] string RefreshToken);
 
-    public async Task<string?> SignInWithKickCodeAsync(string code, string verifier, string redirect, int appId)
+    public Task<string?> SignInWithKickCodeAsync(string code, string verifier, string redirect, int appId) =>
+        EntrarComCodigoAsync("kick-entrar", new { code, verifier, redirect, app = appId }, "Kick");
+
+    public Task<string?> SignInWithTwitchCodeAsync(string code, string redirect) =>
+        EntrarComCodigoAsync("twitch-entrar", new { code, redirect }, "Twitch");
+
+    // Troca o código do provedor por uma sessão na função de borda "funcao".
+    private async Task<string?> EntrarComCodigoAsync(string funcao, object corpo, string provedor)
     {
         try
         {
-            using var response = await _http.PostAsJsonAsync(
-                "/functions/v1/kick-entrar", new { code, verifier, redirect, app = appId });
+            using var response = await _http.PostAsJsonAsync("/functions/v1/" + funcao, corpo);
 
             // 404 means the function is not deployed; 409 is split by whether the body mentions
             // conta_de_apoio; any other status succeeds only when it is a success and carries an
@@ -217,16 +228,16 @@ public class SupabaseAuthService
             return response.StatusCode switch
             {
                 System.Net.HttpStatusCode.NotFound =>
-                    "O login com a Kick ainda não foi ativado no servidor.",
+                    $"O login com a {provedor} ainda não foi ativado no servidor.",
                 System.Net.HttpStatusCode.Conflict =>
                     (await response.Content.ReadAsStringAsync()).Contains("conta_de_apoio")
-                        ? "Esta conta da Kick é uma conta de apoio. Para entrar, use a sua conta principal da Kick."
-                        : "Esta conta da Kick está em conflito com outro cadastro. Fale com o suporte do ZenneLor.",
+                        ? $"Esta conta da {provedor} é uma conta de apoio. Para entrar, use a sua conta principal da {provedor}."
+                        : $"Esta conta da {provedor} está em conflito com outro cadastro. Fale com o suporte do ZenneLor.",
                 _ => (response.IsSuccessStatusCode
                         ? await response.Content.ReadFromJsonAsync<KickEntrarResposta>()
                         : null) is { AccessToken: { } access } par
                         ? await ApplyExternalTokensAsync(access, par.RefreshToken)
-                        : "A Kick recusou o login. Tente de novo.",
+                        : $"A {provedor} recusou o login. Tente de novo.",
             };
         }
         catch (HttpRequestException)
@@ -445,7 +456,7 @@ public class SupabaseAuthService
             var raw = await _js.InvokeAsync<string?>("appStorage.get", SessionKey);
             if (string.IsNullOrWhiteSpace(raw))
                 return null;
-            return JsonSerializer.Deserialize<StoredSession>(raw)?.RefreshToken;
+            return JsonSerializer.Deserialize<StoredSession>(AbrirSessao?.Invoke(raw) ?? raw)?.RefreshToken;
         }
         catch (Exception)
         {
@@ -483,7 +494,7 @@ public class SupabaseAuthService
         if (token.RefreshToken is not null)
         {
             var raw = JsonSerializer.Serialize(new StoredSession(token.RefreshToken));
-            await _js.InvokeVoidAsync("appStorage.set", SessionKey, raw);
+            await _js.InvokeVoidAsync("appStorage.set", SessionKey, ProtegerSessao?.Invoke(raw) ?? raw);
         }
 
         OnChange?.Invoke();

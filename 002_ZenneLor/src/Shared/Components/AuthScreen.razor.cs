@@ -475,7 +475,7 @@ public class AuthScreen : ComponentBase, IDisposable
 		{
 			// Only the invite is trimmed, e.g. " ABC12 " is sent as "ABC12"; email and password go
 			// through as typed.
-			_error = await Auth.SignUpAsync(_email, _password, _inviteCode.Trim());
+			_error = await Auth.SignUpAsync(_email, _password, _inviteCode.Trim(), null);
 			// When the account must be confirmed, the card moves to the sign-in tab with the email
 			// kept and the password cleared, ready for use once the link is followed.
 			if (_error is null && Auth.RequiresEmailConfirmation)

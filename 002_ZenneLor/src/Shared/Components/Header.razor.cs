@@ -30,7 +30,7 @@ public partial class Header
     /// <summary>
     /// Finds the equipped frame's label; the ?? turns a null label into an empty title.
     /// </summary>
-    string FrameLabel => FramesService.Categories.FirstOrDefault(c => c.Category == EquippedFrame).Label ?? "";
+    string FrameLabel => FramesService.Categories.FirstOrDefault(c => c.Key == EquippedFrame).Label ?? "";
 
     [Parameter] public int Points { get; set; }
     [Parameter] public bool PointsLoaded { get; set; }

@@ -25,6 +25,8 @@ namespace ZenneLor.Shared.Components
         [Parameter] public RenderFragment? Acoes { get; set; }
         /// <summary>Conteúdo extra renderizado no início da área de números.</summary>
         [Parameter] public RenderFragment? Extra { get; set; }
+        /// <summary>Abre o ranking completo; os números da semana e o top 3 levam até ele.</summary>
+        [Parameter] public EventCallback AoAbrirRanking { get; set; }
 
         [Inject] private HttpClient Http { get; set; } = null!;
         [Inject] private NavigationManager Nav { get; set; } = null!;
@@ -154,7 +156,7 @@ namespace ZenneLor.Shared.Components
             builder.OpenElement(43, "button");
             builder.AddAttribute(44, "type", "button");
             builder.AddAttribute(45, "class", "hero__num");
-            builder.AddAttribute(46, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Nav.NavigateTo("/ranking")));
+            builder.AddAttribute(46, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AoAbrirRanking.InvokeAsync()));
             builder.AddMarkupContent(47, "<span class=\"hero__rotulo\">Sua semana</span>");
             if (MinhaPosicao is int posicao)
             {
@@ -188,7 +190,7 @@ namespace ZenneLor.Shared.Components
             builder.OpenElement(63, "button");
             builder.AddAttribute(64, "type", "button");
             builder.AddAttribute(65, "class", "hero__num");
-            builder.AddAttribute(66, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Nav.NavigateTo("/ranking")));
+            builder.AddAttribute(66, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => AoAbrirRanking.InvokeAsync()));
             builder.AddMarkupContent(67, "<span class=\"hero__rotulo\">Top 3 da semana</span>");
             var top3 = Top3;
             // Top3 holds 0 to 3 members, so this empty case is the only special one.

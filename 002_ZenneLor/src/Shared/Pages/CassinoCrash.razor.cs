@@ -545,7 +545,7 @@ public class CassinoCrash : ComponentBase, IDisposable
         var agora = DateTime.UtcNow;
         // The countdown end is re-anchored on every snapshot from BetSeconds. The local clock then
         // smooths the bar between polls.
-        _apostasAte = agora.AddSeconds(estado.BetSeconds);
+        _apostasAte = agora.AddSeconds((double)estado.BetSeconds);
 
         // The server value becomes the new base for the local 1.1^t curve. It is pulled into
         // _naTela only when it is ahead, so a late response never moves the display backwards.

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using ZenneLor.Models;
 using ZenneLor.Services;
 using ZenneLor.Shared.Components;
 
