@@ -1,6 +1,6 @@
 /*
  * Root component: a Router that maps the current address to a page component found in this
- * assembly and renders it inside MainLayout, or shows a not-found message in the same layout.
+ * assembly or the shared library and renders it inside MainLayout, or shows a not-found message in the same layout.
  */
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
@@ -12,9 +12,10 @@ public class App : ComponentBase
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
     __builder.OpenComponent<Router>(0);
-	// Only components in this assembly that carry a Route attribute, such as AjudaNoChat, are
-	// matched.
+	// Components that carry a Route attribute are matched in this assembly, such as AjudaNoChat,
+	// and in the shared library, such as Painel.
 	__builder.AddComponentParameter(1, "AppAssembly", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Assembly>(typeof(ZenneLor.App).Assembly));
+	__builder.AddComponentParameter(11, "AdditionalAssemblies", new[] { typeof(ZenneLor.Services.SupabaseAuthService).Assembly });
 	__builder.AddAttribute(2, "Found", (Microsoft.AspNetCore.Components.RenderFragment<RouteData>)((routeData) => (__builder_elem) => {
 		__builder_elem.OpenComponent<RouteView>(3);
 		__builder_elem.AddComponentParameter(4, "RouteData", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<RouteData>(routeData));

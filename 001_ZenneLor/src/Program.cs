@@ -32,6 +32,10 @@ internal class Program
         // Runs first so Velopack can handle its install, update and uninstall hook invocations
         // before any window, lock or service exists; in those runs it may end the process here.
         VelopackApp.Build().Run();
+        // LTL_SUPABASE_URL (with LTL_SUPABASE_KEY) points the app at another backend, such as a test
+        // project or the local stand-in; SupabaseConfig refuses the production address there.
+        if (Environment.GetEnvironmentVariable("LTL_SUPABASE_URL") is { Length: > 0 } urlDeTeste)
+            SupabaseConfig.UsarProjetoDeTeste(urlDeTeste, Environment.GetEnvironmentVariable("LTL_SUPABASE_KEY") ?? "");
         // Autostart can launch the process from another working directory; pinning it to the
         // executable's folder keeps any relative file path resolving next to the binaries.
         Directory.SetCurrentDirectory(AppContext.BaseDirectory);
@@ -49,94 +53,9 @@ internal class Program
         // simply exits.
         if (!UmSoProcesso(args)) return;
         // Identidade própria do aplicativo na barra de tarefas.
-        SetCurrentProcessExplicitAppUserModelID("ZenneLor.DesktopApp.v2");
+        if (OperatingSystem.IsWindows()) SetCurrentProcessExplicitAppUserModelID("ZenneLor.DesktopApp.v2");
         var builder = PhotinoBlazorAppBuilder.CreateDefault(args);
-        // Handed straight to ErrosService rather than taken from the container; unlike the
-        // container's client it sets a 10 s timeout and no User-Agent.
-        var httpClient = new HttpClient
-        {
-            BaseAddress = new Uri(SupabaseConfig.Url),
-            Timeout = TimeSpan.FromSeconds(10)
-        };
-        httpClient.DefaultRequestHeaders.Add("apikey", SupabaseConfig.PublishableKey);
-        httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + SupabaseConfig.PublishableKey);
-        // Registered as a ready instance, so it exists before Build; its version string is the
-        // assembly version cut to three parts, e.g. 2.4.1.
-        builder.Services.AddSingleton(new ErrosService(httpClient, "app", typeof(Program).Assembly.GetName().Version?.ToString(3)));
-        builder.Services.AddLogging(registro => registro.AddProvider(new ErrosLoggerProvider()));
-        // Faulted tasks whose exceptions were never awaited or read reach this event when the
-        // runtime finalizes them, and are passed to ErrosService.SeForDefeito.
-        TaskScheduler.UnobservedTaskException += (_, erro) =>
-            ErrosService.SeForDefeito("Tarefa sem tratamento", erro.Exception);
-        // The factory runs once, on the first resolution. Its handler accepts gzip, deflate and
-        // brotli responses. Every request carries the same apikey and bearer headers as the
-        // reporter's client, plus a User-Agent such as ZenneLor-App/2.4.1 (Windows).
-        builder.Services.AddSingleton<HttpClient>(_ =>
-        {
-            var httpHandler = new HttpClientHandler();
-            httpHandler.AutomaticDecompression = DecompressionMethods.All;
-            var cliente = new HttpClient(httpHandler)
-            {
-                BaseAddress = new Uri(SupabaseConfig.Url),
-                DefaultRequestHeaders =
-                {
-                    { "apikey", SupabaseConfig.PublishableKey },
-                    { "Authorization", "Bearer " + SupabaseConfig.PublishableKey }
-                }
-            };
-            cliente.DefaultRequestHeaders.UserAgent.ParseAdd(
-                "ZenneLor-App/" + typeof(Program).Assembly.GetName().Version?.ToString(3) + " (Windows)");
-            return cliente;
-        });
-        // Static settings on SupabaseAuthService are assigned before Build so every instance
-        // created later sees them, including the session protect and open delegates below.
-        SupabaseAuthService.NoApp = true;
-        // ChannelStore and SupabaseAuthService are scoped, one instance per DI scope; every other
-        // registration below is a single shared instance.
-        builder.Services.AddScoped<ChannelStore>();
-        builder.Services.AddScoped<SupabaseAuthService>();
-        SupabaseAuthService.ProtegerSessao = SessaoProtegida.Proteger;
-        SupabaseAuthService.AbrirSessao = SessaoProtegida.Abrir;
-        builder.Services.AddSingleton<KickAuthService>();
-        builder.Services.AddSingleton<DesktopKickLogin>();
-        // Interface registrations forward to the concrete singleton, so IKickLogin and
-        // DesktopKickLogin resolve to one object; a plain AddSingleton<IKickLogin,
-        // DesktopKickLogin> would create a second, separate instance. The same holds for
-        // IGoogleLogin, ITwitchConta and IKickOAuthEstado.
-        builder.Services.AddSingleton<IKickLogin>(s => s.GetRequiredService<DesktopKickLogin>());
-        builder.Services.AddSingleton<GoogleAuthService>();
-        builder.Services.AddSingleton<IGoogleLogin>(s => s.GetRequiredService<GoogleAuthService>());
-        builder.Services.AddSingleton<PointsService>();
-        builder.Services.AddSingleton<ReferralService>();
-        builder.Services.AddSingleton<AccountService>();
-        builder.Services.AddSingleton<TasksService>();
-        builder.Services.AddSingleton<PresenceService>();
-        builder.Services.AddSingleton<RankingService>();
-        builder.Services.AddSingleton<CheckinService>();
-        builder.Services.AddSingleton<ChatEventService>();
-        builder.Services.AddSingleton<KickChatService>();
-        builder.Services.AddSingleton<KickOAuthService>();
-        builder.Services.AddSingleton<TwitchOAuthService>();
-        builder.Services.AddSingleton<ITwitchConta>(s => s.GetRequiredService<TwitchOAuthService>());
-        builder.Services.AddSingleton<AtualizacaoService>();
-        builder.Services.AddSingleton<BandejaService>();
-        builder.Services.AddSingleton<IKickOAuthEstado>(s => s.GetRequiredService<KickOAuthService>());
-        builder.Services.AddSingleton<IKickEntrar, DesktopKickEntrar>();
-        builder.Services.AddSingleton<ITutorial, DesktopTutorial>();
-        builder.Services.AddSingleton<ChatHelpService>();
-        builder.Services.AddSingleton<CasinoService>();
-        builder.Services.AddSingleton<WheelService>();
-        builder.Services.AddSingleton<CrashService>();
-        builder.Services.AddSingleton<MinesService>();
-        builder.Services.AddSingleton<InventoryService>();
-        builder.Services.AddSingleton<SubscriptionService>();
-        builder.Services.AddSingleton<FramesService>();
-        builder.Services.AddSingleton<CosmeticosService>();
-        builder.Services.AddSingleton<TemporadasService>();
-        builder.Services.AddSingleton<AvisosService>();
-        builder.Services.AddSingleton<TierService>();
-        builder.Services.AddSingleton<ContaService>();
-        builder.Services.AddSingleton<BattlePassService>();
+        RegistrarServicos(builder.Services);
         // App is the root component, rendered into the element with id app in the host page.
         builder.RootComponents.Add<App>("#app");
         var app = builder.Build();
@@ -145,7 +64,7 @@ internal class Program
         // Captured for the crash handler, which must choose between a message box and a silent
         // relaunch.
         var comWindows = args.Contains("--com-windows");
-        InicioComWindows.Atualizar();
+        if (OperatingSystem.IsWindows()) InicioComWindows.Atualizar();
         // SetUseOsDefaultSize(false) is what lets the computed size apply; file-system access, dev
         // tools and the context menu are switched off in the web view.
         app.MainWindow
@@ -169,6 +88,8 @@ internal class Program
             });
             app.Services.GetRequiredService<AtualizacaoService>().Iniciar();
             var bandeja = app.Services.GetRequiredService<BandejaService>();
+            // Tray and the named event exist only on Windows; elsewhere X closes the window.
+            if (!OperatingSystem.IsWindows()) return;
             bandeja.Iniciar(app.MainWindow, Path.Combine(AppContext.BaseDirectory, "app.ico"));
             // Started only after the tray, since each signal calls bandeja.Mostrar.
             OuvirPedidosParaAbrirAporPrimeiroPlano(bandeja);
@@ -176,7 +97,7 @@ internal class Program
         // Same singleton the WindowCreated handler uses. The close button is routed to
         // AoClicarNoX, whose return value decides whether Photino closes the window.
         var bandeja = app.Services.GetRequiredService<BandejaService>();
-        app.MainWindow.RegisterWindowClosingHandler((_, _) => bandeja.AoClicarNoX());
+        app.MainWindow.RegisterWindowClosingHandler((_, _) => OperatingSystem.IsWindows() && bandeja.AoClicarNoX());
         // Given the window before Run so the Kick OAuth flow can use it later.
         app.Services.GetRequiredService<KickOAuthService>().MainWindow = app.MainWindow;
         // Last-chance handler for exceptions no code caught: write the local log, report, then
@@ -234,6 +155,99 @@ internal class Program
     }
 
     /// <summary>
+    /// Registers every service of the app in the container the window's components resolve from.
+    /// </summary>
+    internal static void RegistrarServicos(IServiceCollection servicos)
+    {
+        // Handed straight to ErrosService rather than taken from the container; unlike the
+        // container's client it sets a 10 s timeout and no User-Agent.
+        var httpClient = new HttpClient
+        {
+            BaseAddress = new Uri(SupabaseConfig.Url),
+            Timeout = TimeSpan.FromSeconds(10)
+        };
+        httpClient.DefaultRequestHeaders.Add("apikey", SupabaseConfig.PublishableKey);
+        httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + SupabaseConfig.PublishableKey);
+        // Registered as a ready instance, so it exists before Build; its version string is the
+        // assembly version cut to three parts, e.g. 2.4.1.
+        servicos.AddSingleton(new ErrosService(httpClient, "app", typeof(Program).Assembly.GetName().Version?.ToString(3)));
+        servicos.AddLogging(registro => registro.AddProvider(new ErrosLoggerProvider()));
+        // Faulted tasks whose exceptions were never awaited or read reach this event when the
+        // runtime finalizes them, and are passed to ErrosService.SeForDefeito.
+        TaskScheduler.UnobservedTaskException += (_, erro) =>
+            ErrosService.SeForDefeito("Tarefa sem tratamento", erro.Exception);
+        // The factory runs once, on the first resolution. Its handler accepts gzip, deflate and
+        // brotli responses. Every request carries the same apikey and bearer headers as the
+        // reporter's client, plus a User-Agent such as ZenneLor-App/2.4.1 (Windows).
+        servicos.AddSingleton<HttpClient>(_ =>
+        {
+            var httpHandler = new HttpClientHandler();
+            httpHandler.AutomaticDecompression = DecompressionMethods.All;
+            var cliente = new HttpClient(httpHandler)
+            {
+                BaseAddress = new Uri(SupabaseConfig.Url),
+                DefaultRequestHeaders =
+                {
+                    { "apikey", SupabaseConfig.PublishableKey },
+                    { "Authorization", "Bearer " + SupabaseConfig.PublishableKey }
+                }
+            };
+            cliente.DefaultRequestHeaders.UserAgent.ParseAdd(
+                "ZenneLor-App/" + typeof(Program).Assembly.GetName().Version?.ToString(3) + " (Windows)");
+            return cliente;
+        });
+        // Static settings on SupabaseAuthService are assigned before Build so every instance
+        // created later sees them, including the session protect and open delegates below.
+        SupabaseAuthService.NoApp = true;
+        // ChannelStore and SupabaseAuthService are scoped, one instance per DI scope; every other
+        // registration below is a single shared instance.
+        servicos.AddScoped<ChannelStore>();
+        servicos.AddScoped<SupabaseAuthService>();
+        SupabaseAuthService.ProtegerSessao = SessaoProtegida.Proteger;
+        SupabaseAuthService.AbrirSessao = SessaoProtegida.Abrir;
+        servicos.AddSingleton<KickAuthService>();
+        servicos.AddSingleton<DesktopKickLogin>();
+        // Interface registrations forward to the concrete singleton, so IKickLogin and
+        // DesktopKickLogin resolve to one object; a plain AddSingleton<IKickLogin,
+        // DesktopKickLogin> would create a second, separate instance. The same holds for
+        // IGoogleLogin, ITwitchConta and IKickOAuthEstado.
+        servicos.AddSingleton<IKickLogin>(s => s.GetRequiredService<DesktopKickLogin>());
+        servicos.AddSingleton<GoogleAuthService>();
+        servicos.AddSingleton<IGoogleLogin>(s => s.GetRequiredService<GoogleAuthService>());
+        servicos.AddSingleton<PointsService>();
+        servicos.AddSingleton<ReferralService>();
+        servicos.AddSingleton<AccountService>();
+        servicos.AddSingleton<TasksService>();
+        servicos.AddSingleton<PresenceService>();
+        servicos.AddSingleton<RankingService>();
+        servicos.AddSingleton<CheckinService>();
+        servicos.AddSingleton<ChatEventService>();
+        servicos.AddSingleton<KickChatService>();
+        servicos.AddSingleton<KickOAuthService>();
+        servicos.AddSingleton<TwitchOAuthService>();
+        servicos.AddSingleton<ITwitchConta>(s => s.GetRequiredService<TwitchOAuthService>());
+        servicos.AddSingleton<AtualizacaoService>();
+        servicos.AddSingleton<BandejaService>();
+        servicos.AddSingleton<IKickOAuthEstado>(s => s.GetRequiredService<KickOAuthService>());
+        servicos.AddSingleton<IKickEntrar, DesktopKickEntrar>();
+        servicos.AddSingleton<ITutorial, DesktopTutorial>();
+        servicos.AddSingleton<ChatHelpService>();
+        servicos.AddSingleton<CasinoService>();
+        servicos.AddSingleton<WheelService>();
+        servicos.AddSingleton<CrashService>();
+        servicos.AddSingleton<MinesService>();
+        servicos.AddSingleton<InventoryService>();
+        servicos.AddSingleton<SubscriptionService>();
+        servicos.AddSingleton<FramesService>();
+        servicos.AddSingleton<CosmeticosService>();
+        servicos.AddSingleton<TemporadasService>();
+        servicos.AddSingleton<AvisosService>();
+        servicos.AddSingleton<TierService>();
+        servicos.AddSingleton<ContaService>();
+        servicos.AddSingleton<BattlePassService>();
+    }
+
+    /// <summary>
     /// Marks the single relaunch after an autostart crash; it also selects the 30 s delay in Main.
     /// </summary>
     private const string NovaTentativa = "--nova-tentativa";
@@ -247,7 +261,7 @@ internal class Program
         RetanguloDeTela area = default;
         // SPI_GETWORKAREA fills the rectangle with the work area (the screen minus the taskbar);
         // if the call fails, 1280×800 is used.
-        if (!SystemParametersInfo(SPI_GETWORKAREA, 0, ref area, 0))
+        if (!OperatingSystem.IsWindows() || !SystemParametersInfo(SPI_GETWORKAREA, 0, ref area, 0))
             return (1280, 800);
         // Example: a 1920×1040 work area gives 1286×832. A 1366×728 one gives 915×582, clamped up
         // to 1100×720. A 2560×1400 one gives 1715×1120, clamped down to 1600×1000.
@@ -288,7 +302,7 @@ internal class Program
             return true;
         if (args.Contains("--com-windows"))
             return false;
-        PedirParaAppExistenteAparecer();
+        if (OperatingSystem.IsWindows()) PedirParaAppExistenteAparecer();
         MessageBox.Show(
             "O ZenneLor já está aberto. A janela dele foi trazida para a frente (ou procure o ícone perto do relógio).",
             "ZenneLor",

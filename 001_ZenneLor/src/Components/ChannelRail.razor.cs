@@ -71,7 +71,7 @@ public partial class ChannelRail : ComponentBase, IDisposable
         StateHasChanged();
 
         var result = await Help.HelpAsync(
-            Auth, Points, channel.Slug, _message, viaChatWidget: true);
+            Auth, Points, channel.Slug, _message, twitch: true);
 
         _sending = false;
         _feedbackFor = channel.Id;

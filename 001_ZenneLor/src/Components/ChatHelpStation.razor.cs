@@ -202,7 +202,7 @@ public partial class ChatHelpStation : ComponentBase, IDisposable
         _aviso = null;
 
         var resultado = await Help.HelpAsync(
-            Auth, Points, canal.Slug, texto, viaChatWidget: true);
+            Auth, Points, canal.Slug, texto, twitch: true);
 
         _avisoOk = resultado.Ok;
         _aviso = resultado.Ok

@@ -38,6 +38,9 @@ public class MainLayout : LayoutComponentBase, IDisposable
     [Inject] private CheckinService Checkin { get; set; } = default!;
     [Inject] private PresenceService Presence { get; set; } = default!;
     [Inject] private PointsService Points { get; set; } = default!;
+    // Loaded here because /indicacao, /minha-conta, /painel and /passe-de-batalha wait on them.
+    [Inject] private ReferralService Referral { get; set; } = default!;
+    [Inject] private AccountService Account { get; set; } = default!;
     [Inject] private ChannelStore Store { get; set; } = default!;
     [Inject] private BandejaService Bandeja { get; set; } = default!;
     [Inject] private AtualizacaoService Atualizacao { get; set; } = default!;
@@ -531,6 +534,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
         // there, and the periodic refresh below is not started for that load.
         await Conta.VerificarAsync(Auth);
         await Points.InitializeAsync(Auth);
+        await Referral.InitializeAsync(Auth);
+        await Account.InitializeAsync(Auth);
         await Presence.InitializeAsync(Auth);
         await Checkin.InitializeAsync(Auth);
         await Frames.InitializeAsync(Auth);
@@ -618,6 +623,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
         }
 
         await TentarAsync(() => Conta.VerificarAsync(Auth));
+        await TentarAsync(() => Account.InitializeAsync(Auth));
+        await TentarAsync(() => Referral.InitializeAsync(Auth));
         await TentarAsync(() => Checkin.InitializeAsync(Auth));
         await TentarAsync(() => Subs.RefreshAsync(Auth));
         await TentarAsync(() => Avisos.RefreshAsync(Auth));

@@ -31,7 +31,7 @@ namespace ZenneLor.Pages
         /// Read once when the page is built, then refreshed by AoMudar and after each toggle, so
         /// the switch follows the real setting rather than the last click.
         /// </summary>
-        private bool _comWindows = InicioComWindows.Ativo;
+        private bool _comWindows = OperatingSystem.IsWindows() && InicioComWindows.Ativo;
         private readonly MedidorDeUso _medidor = new();
         /// <summary>
         /// Cancelled in Dispose, which stops the measuring loop and cuts short its 3-second wait.
@@ -418,7 +418,7 @@ namespace ZenneLor.Pages
         protected override void OnInitialized()
         {
             _lives = Store.Lives;
-            _ = MedirSempreAsync();
+            if (OperatingSystem.IsWindows()) _ = MedirSempreAsync();
             InicioComWindows.Mudou += AoMudar;
             Store.OnChange += Redesenhar;
             Cosmeticos.OnChange += Redesenhar;
@@ -427,7 +427,7 @@ namespace ZenneLor.Pages
         /// Change events may arrive off the renderer's context, so the state change and re-render
         /// are sent through InvokeAsync.
         /// </summary>
-        private void AoMudar() => InvokeAsync(() => { _comWindows = InicioComWindows.Ativo; StateHasChanged(); });
+        private void AoMudar() => InvokeAsync(() => { _comWindows = OperatingSystem.IsWindows() && InicioComWindows.Ativo; StateHasChanged(); });
 
         /// <summary>
         /// Reloads _lives from Store as well as re-rendering, so a count changed elsewhere replaces
@@ -439,8 +439,8 @@ namespace ZenneLor.Pages
         {
             // Definir reports success as a bool; on failure the message is shown, and Ativo is
             // reread either way so the switch shows the real state.
-            _erro = InicioComWindows.Definir(!_comWindows) ? null : "O Windows não deixou mudar esta opção neste computador.";
-            _comWindows = InicioComWindows.Ativo;
+            _erro = OperatingSystem.IsWindows() && InicioComWindows.Definir(!_comWindows) ? null : "O Windows não deixou mudar esta opção neste computador.";
+            _comWindows = OperatingSystem.IsWindows() && InicioComWindows.Ativo;
         }
 
         protected override async Task OnAfterRenderAsync(bool firstRender)

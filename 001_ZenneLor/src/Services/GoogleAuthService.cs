@@ -103,7 +103,7 @@ public class GoogleAuthService : IGoogleLogin
         }
         finally
         {
-            listener?.Dispose();
+            listener?.Close();
         }
     }
 

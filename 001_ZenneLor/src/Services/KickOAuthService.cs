@@ -131,7 +131,7 @@ public class KickOAuthService : IKickOAuthEstado
             // The helper account is exchanged as conta 1 through KickApoioApi, not through
             // CallAsync, so LastError is not touched on this path.
             var trocaErro = await KickApoioApi.TrocarCodigoAsync(
-                _http, auth, code!, verifier!, RedirectUri, conta: 1);
+                _http, auth, code!, verifier!, RedirectUri, appId: 1);
             if (trocaErro is not null) return trocaErro;
 
             await RefreshApoioAsync(auth);
@@ -165,7 +165,7 @@ public class KickOAuthService : IKickOAuthEstado
             // Here the code signs the user in as conta 1, and the link status is then refreshed
             // under the new session.
             var saidaErro = await auth.SignInWithKickCodeAsync(
-                code!, verifier!, RedirectUri, conta: 1);
+                code!, verifier!, RedirectUri, appId: 1);
             if (saidaErro is not null) return saidaErro;
 
             await RefreshStatusAsync(auth);
