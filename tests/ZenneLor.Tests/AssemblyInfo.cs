@@ -1,0 +1,2 @@
+// One backend stand-in and one OAuth loopback port (8571) serve the whole run.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
