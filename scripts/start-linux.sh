@@ -18,6 +18,8 @@ up || { echo "start-linux: backend stand-in does not answer on port $port" >&2; 
 
 export LTL_SUPABASE_URL="http://127.0.0.1:$port" LTL_SUPABASE_KEY=stub-publishable-key
 export PATH="$PWD/stubs/browser:$PATH"
+# Without an input-method daemon (as under Xvfb) the web view only takes keys with GTK's own one.
+export GTK_IM_MODULE=${GTK_IM_MODULE:-gtk-im-context-simple}
 
 run=(dotnet 001_ZenneLor/src/bin/Debug/net10.0/ZenneLor.dll "$@")
 if [ -z "${DISPLAY:-}" ]; then

@@ -134,14 +134,16 @@ public class SupabaseAuthService
             return null;
         }
 
-        await ApplySessionAsync(payload);
-        // A session without a redeemed invite is not kept: the user is signed out and receives the
-        // error.
+        // The invite is redeemed before the session is applied, as ApplyExternalTokensAsync does, so
+        // the invite check that the session's OnChange starts already finds it. A session without a
+        // redeemed invite is not kept: the user is signed out and receives the error.
+        AccessToken = payload.AccessToken;
         if (!await RedeemInviteCodeAsync(inviteCode))
         {
             await SignOutAsync();
             return "Não consegui confirmar o código. Tente de novo.";
         }
+        await ApplySessionAsync(payload);
 
         // The referral is optional; its outcome never affects the sign-up result.
         if (!string.IsNullOrWhiteSpace(referredByCode))
