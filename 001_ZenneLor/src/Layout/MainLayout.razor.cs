@@ -350,6 +350,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         Conta.OnChange += RedesenharConta;
         BattlePass.OnChange += StateHasChanged;
         Subs.OnChange += StateHasChanged;
+        Tiers.OnChange += StateHasChanged;
         Events.OnChange += HandleEventsChange;
         Twitch.OnChange += RedesenharConta;
     }
@@ -366,8 +367,9 @@ public class MainLayout : LayoutComponentBase, IDisposable
         // happened to fire.
         StateHasChanged();
 
-        // With no restored session, loading waits for HandleAuthChange after the user signs in.
-        if (Auth.IsAuthenticated)
+        // A restored session raises Auth.OnChange, and HandleAuthChange has already started loading;
+        // with none, loading waits for HandleAuthChange after the user signs in.
+        if (Auth.IsAuthenticated && !_appDataStarted)
             await LoadAppDataAsync();
     }
 
@@ -667,6 +669,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         Bandeja.Escondendo -= AoEsconder;
         Bandeja.Reaberto -= AoReabrir;
         Subs.OnChange -= StateHasChanged;
+        Tiers.OnChange -= StateHasChanged;
         Twitch.OnChange -= RedesenharConta;
         // Cancelling wakes a loop waiting in Task.Delay at once; a pass already running inside
         // InvokeAsync finishes before the loop sees the token.
