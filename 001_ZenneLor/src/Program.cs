@@ -293,7 +293,7 @@ internal class Program
     /// start. A later autostart copy exits silently; a later manual launch asks the running copy to
     /// come forward and explains this in a message box.
     /// </summary>
-    private static bool UmSoProcesso(string[] args)
+    internal static bool UmSoProcesso(string[] args)
     {
         // With initiallyOwned true, created comes back false when another process already made the
         // name, and this handle then gets no ownership.

@@ -152,6 +152,14 @@ public static class Estado
                     CriadoEm = agora.AddMinutes(Canais.Count - 1000),
                 });
             }
+        // Members who already watched for hours (the battle pass counts them); they sign in with Twitch.
+        foreach (var m in r.GetProperty("membros").EnumerateArray())
+        {
+            var login = m.GetProperty("twitch").GetString()!;
+            var p = NovaConta(login + "@twitch.invalid", IdDe("twitch", login));
+            p.U.Nome = p.U.TwitchLogin = login;
+            p.U.HorasAssistidas = m.GetProperty("horas").GetDouble();
+        }
         var e = r.GetProperty("evento_chat");
         Eventos.Add(new EventoChat
         {
