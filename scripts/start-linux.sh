@@ -8,13 +8,17 @@ bash scripts/setup-linux.sh
 dotnet build ZenneLor.slnx -nologo -v q
 
 port=${LTL_STUB_PORT:-54321}
-dotnet stubs/Supabase/bin/Debug/net10.0/StubSupabase.dll "$port" &
-stub=$!
-trap 'kill $stub 2>/dev/null || true' EXIT
-trap 'exit 130' INT TERM
 up() { curl -s -o /dev/null "http://127.0.0.1:$port/"; }
-for _ in $(seq 150); do up && break; kill -0 $stub 2>/dev/null || break; sleep 0.2; done
-up || { echo "start-linux: backend stand-in does not answer on port $port" >&2; exit 1; }
+# A stand-in already answering on the port (started on its own, see README) is used and left
+# running, so its accounts outlive the window; else one is started for this run only.
+if ! up; then
+  dotnet stubs/Supabase/bin/Debug/net10.0/StubSupabase.dll "$port" &
+  stub=$!
+  trap 'kill $stub 2>/dev/null || true' EXIT
+  trap 'exit 130' INT TERM
+  for _ in $(seq 150); do up && break; kill -0 $stub 2>/dev/null || break; sleep 0.2; done
+  up || { echo "start-linux: backend stand-in does not answer on port $port" >&2; exit 1; }
+fi
 
 export LTL_SUPABASE_URL="http://127.0.0.1:$port" LTL_SUPABASE_KEY=stub-publishable-key
 export PATH="$PWD/stubs/browser:$PATH"

@@ -68,7 +68,8 @@ public sealed class Sessao
 public sealed class Canal
 {
     public string Login = "", Plataforma = "twitch";   // twitch (canais_twitch) or kick (channels)
-    public string? DonoId, AvatarUrl, Categoria, Plano;
+    public string? DonoId, Categoria, Plano;
+    public string? AvatarUrl => Plataforma == "twitch" ? Estado.Avatar(Login) : null;
     public bool AoVivo;
     public int Espectadores;
     public DateTimeOffset? AoVivoDesde, BoostedUntil;
@@ -118,6 +119,7 @@ public static class Estado
     public static readonly HashSet<string> Admins = new(StringComparer.OrdinalIgnoreCase);
     public static readonly List<string> ErrosRecebidos = new();
     public static string TwitchClientId = "";
+    public static string Endereco = "";                          // this stand-in's own base URL
     static long _ids;
     public static long NovoId() => ++_ids;
 
@@ -195,6 +197,9 @@ public static class Estado
     /// <summary>Login made from an OAuth code: prefix + its first 8 characters, lower-case, only [a-z0-9_].</summary>
     public static string LoginDoCodigo(string prefixo, string codigo) =>
         prefixo + new string(codigo[..Math.Min(8, codigo.Length)].ToLowerInvariant().Select(c => char.IsAsciiLetterOrDigit(c) ? c : '_').ToArray());
+
+    /// <summary>A Twitch account's picture: the blank placeholder this stand-in serves at /avatar/{login}.</summary>
+    public static string Avatar(string login) => $"{Endereco}/avatar/{login}";
 
     public static string HashSenha(string sal, string senha) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sal + senha)));

@@ -483,7 +483,13 @@ public static class Jogos
         if (i is null) return Erro("item_not_found");
         if (i.UsedAt is not null) return Erro("item_used");
         if (!Disponivel(i)) return Erro("item_expired");
-        // Coupons are spent in the shop; a free task is spent on a task, which this file does not see.
+        // Coupons are spent in the shop. A free task completes one task per unit.
+        if (i.Kind == "free_task")
+        {
+            if (!Rpcs.TarefaGratis(u)) return Erro("not_redeemable");
+            if (--i.Amount == 0) i.UsedAt = DateTimeOffset.UtcNow;
+            return Json(new { balance = u.Saldo });
+        }
         if (i.Kind != "boost_hours") return Erro("not_redeemable");
         if (string.IsNullOrEmpty(u.TwitchLogin)) return Erro("no_channel");
         Estado.Impulsionar(u, i.Amount);
@@ -688,6 +694,8 @@ public static class Jogos
         "passe_ouro" => PasseDe(u).Premium.Contains(60),
         "passe_lenda" => PasseDe(u).Premium.Contains(95),
         "coroa" => PasseDe(u).Premium.Contains(100),
+        // Check-in streak frames (streak_1, streak_7, ...): earned once the streak reaches that many days.
+        _ when chave.StartsWith("streak_") => int.TryParse(chave[7..], out var dias) && Rpcs.Sequencia(Estado.P(u)) >= dias,
         _ => false,
     };
 

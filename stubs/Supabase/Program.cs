@@ -9,6 +9,7 @@ builder.WebHost.UseUrls($"http://127.0.0.1:{porta}");
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 Estado.Carregar(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+Estado.Endereco = $"http://127.0.0.1:{porta}";
 
 // Reads the JSON body (an empty body means no arguments) and runs the handler under the state lock.
 static async Task<IResult> ComCorpo(HttpRequest r, Func<JsonElement, IResult> f)
@@ -28,6 +29,8 @@ app.MapPost("/auth/v1/logout", (HttpRequest r) => { lock (Estado.Trava) return A
 app.MapGet("/auth/v1/authorize", (HttpRequest r) => { lock (Estado.Trava) return Auth.Autorizar(r); });
 app.MapPost("/functions/v1/{nome}", (string nome, HttpRequest r) => ComCorpo(r, c => Auth.EntrarExterno(nome, c, r)));
 app.MapGet("/rest/v1/{tabela}", (string tabela, HttpRequest r) => { lock (Estado.Trava) return Tabelas.Ler(tabela, r); });
+app.MapGet("/avatar/{login}", () => Results.Content(
+    "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"64\" height=\"64\"><rect width=\"64\" height=\"64\" fill=\"#9aa0a6\"/></svg>", "image/svg+xml"));
 app.MapPost("/rest/v1/rpc/{nome}", (string nome, HttpRequest r) => ComCorpo(r, c => Rpcs.Chamar(nome, c, r)));
 
 Console.WriteLine($"Stand-in do Supabase em http://127.0.0.1:{porta}");

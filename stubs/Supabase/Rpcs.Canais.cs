@@ -145,14 +145,42 @@ public static partial class Rpcs
         if (t.Feitas.Any(f => f.UserId == x.U.Id)) return Erro("already_completed");
         if (x.P.ApoioTwitch is not { } apoio) return Erro("apoio_not_connected");
         if (Estado.Tarefas.Any(o => o.Canal == t.Canal && o.Feitas.Any(f => f.Apoio == apoio))) return Erro("ja_fez_neste_canal");
-        var dono = Estado.Usuarios.First(u => u.Id == t.DonoId);
-        if (dono.Saldo < t.Recompensa) return Erro("creator_insufficient_balance");
-        t.Feitas.Add((x.U.Id, apoio));
+        if (Dono(t).Saldo < t.Recompensa) return Erro("creator_insufficient_balance");
+        Concluir(t, x.U, apoio);
+        return Ok();
+    }
+
+    static Usuario Dono(Tarefa t) => Estado.Usuarios.First(u => u.Id == t.DonoId);
+
+    /// <summary>Marks the task done by u and moves the reward from the creator to u.</summary>
+    static void Concluir(Tarefa t, Usuario u, string apoio)
+    {
+        var dono = Dono(t);
+        t.Feitas.Add((u.Id, apoio));
         var acao = t.Tipo == "subscribe" ? "se inscreveu em" : "seguiu";
         Estado.Lancar(dono, -t.Recompensa, $"Tarefa paga: {apoio} {acao} {t.Canal}", "task_payout");
-        Estado.Lancar(x.U, t.Recompensa, $"Tarefa concluída: {acao} {t.Canal}", "task_reward");
+        Estado.Lancar(u, t.Recompensa, $"Tarefa concluída: {acao} {t.Canal}", "task_reward");
         Estado.Avisar(dono, "tarefa", "Tarefa concluída", $"{apoio} {acao} o seu canal: -{t.Recompensa} créditos.");
-        return Ok();
+    }
+
+    /// <summary>The tasks u can take, in the order the dashboard lists them.</summary>
+    static IEnumerable<Tarefa> Disponiveis(Usuario u)
+    {
+        var agora = DateTimeOffset.UtcNow;
+        return Estado.Tarefas
+            .Where(t => t.DonoId != u.Id && t.ExpiraEm > agora && t.Feitas.Count < t.Vagas && t.Feitas.All(f => f.UserId != u.Id))
+            .OrderByDescending(t => t.Recompensa).ThenBy(t => t.ExpiraEm);
+    }
+
+    /// <summary>
+    /// A free-task item: completes the first task u can take whose creator can pay it, without
+    /// checking its objective. False when there is none.
+    /// </summary>
+    public static bool TarefaGratis(Usuario u)
+    {
+        if (Disponiveis(u).FirstOrDefault(t => Dono(t).Saldo >= t.Recompensa) is not { } t) return false;
+        Concluir(t, u, Estado.P(u).ApoioTwitch ?? u.TwitchLogin ?? "");
+        return true;
     }
 
     static IResult PainelTarefas(Ctx x)
@@ -162,9 +190,7 @@ public static partial class Rpcs
         var ativas = minhas.Where(t => t.ExpiraEm > agora).ToList();
         return Ok(new
         {
-            available = Estado.Tarefas
-                .Where(t => t.DonoId != x.U.Id && t.ExpiraEm > agora && t.Feitas.Count < t.Vagas && t.Feitas.All(f => f.UserId != x.U.Id))
-                .OrderByDescending(t => t.Recompensa).ThenBy(t => t.ExpiraEm)
+            available = Disponiveis(x.U)
                 .Select(t => new
                 {
                     id = t.Id, kick_slug = t.Canal, reward = t.Recompensa, slots_left = t.Vagas - t.Feitas.Count, expires_at = t.ExpiraEm,
@@ -185,7 +211,7 @@ public static partial class Rpcs
 
     static object TwitchStatus(string? login, bool podeSeguir) => new
     {
-        connected = login is not null, login, avatar = login is null ? null : Canal("twitch", login)?.AvatarUrl, pode_seguir = podeSeguir,
+        connected = login is not null, login, avatar = login is null ? null : Estado.Avatar(login), pode_seguir = podeSeguir,
     };
 
     /// <summary>Main account: becomes the user's channel. Support account: must differ from the main one.</summary>
@@ -194,14 +220,16 @@ public static partial class Rpcs
         if (string.IsNullOrWhiteSpace(x.Txt("code"))) return Erro("twitch_rejected");
         var login = Estado.LoginDoCodigo("tw_", x.Txt("code")!);
         var outros = Estado.Perfis.Values.Where(p => p != x.P).ToList();
-        if (outros.Any(p => p.U.TwitchLogin == login || p.ApoioTwitch == login)) return Erro("twitch_em_outra_conta");
+        // Another member's account, or the same account as main and support: refused with a code the
+        // program's TwitchErros knows.
+        if (outros.Any(p => p.U.TwitchLogin == login || p.ApoioTwitch == login)) return Erro("twitch_rejected");
         if (apoio)
         {
-            if (login == x.U.TwitchLogin) return Erro("apoio_igual_principal");
+            if (login == x.U.TwitchLogin) return Erro("twitch_rejected");
             x.P.ApoioTwitch = login;
             return Ok(TwitchStatus(login, true));
         }
-        if (login == x.P.ApoioTwitch) return Erro("twitch_e_apoio");
+        if (login == x.P.ApoioTwitch) return Erro("twitch_rejected");
         x.U.TwitchLogin = login;
         Estado.VincularCanal(x.U, "twitch", login);
         return Ok(TwitchStatus(login, false));

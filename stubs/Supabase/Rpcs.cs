@@ -357,7 +357,7 @@ public static partial class Rpcs
 
     // ---------------------------------------------------------------- check-in: 5 × min(streak, 30)
 
-    static int Sequencia(Perfil p) => p.UltimoCheckin >= Estado.HojeBr.AddDays(-1) ? p.Sequencia : 0;
+    internal static int Sequencia(Perfil p) => p.UltimoCheckin >= Estado.HojeBr.AddDays(-1) ? p.Sequencia : 0;
 
     static IResult Checkin(Ctx x)
     {

@@ -92,6 +92,29 @@ public class LojaTests
         Assert.Equal(60, (await app.Servico<PointsService>().MeuImpulsoAsync(app.Auth))!.GuardadoMinutos);
     }
 
+    // Job: /inventario: using a free-task item completes the best-paid task open to the member, pays its
+    // reward and spends one of the item's tasks.
+    [Fact]
+    public async Task Inventario_TarefaGratisConcluiUmaTarefaEPaga()
+    {
+        using var criador = new AppDeTeste();
+        await criador.NovaContaAsync();
+        await NoShell.RpcAsync(criador, "twitch_oauth_exchange", new { code = Guid.NewGuid().ToString("N")[..8] });
+        Assert.Null(await criador.Servico<TasksService>().CreateAsync(criador.Auth, 480, 1, 1, TaskRequirement.Follow));
+        using var app = await AppDaVeteranaAsync();
+        Assert.Null(await app.Servico<BattlePassService>().ClaimAsync(app.Auth, 45)); // free tier 45: 2 free tasks
+        var antes = app.Servico<PointsService>().Points;
+        var pagina = app.Render<Inventario>();
+
+        var titulo = () => pagina.Find(".inv-card--free_task .inv-card__title").TextContent;
+        pagina.WaitForAssertion(() => Assert.Equal("2 tarefas grátis", titulo()));
+        await pagina.InvokeAsync(() => pagina.Find(".inv-card--free_task button.inv-card__button").Click());
+
+        pagina.WaitForAssertion(() => Assert.Equal("1 tarefa grátis", titulo()));
+        Assert.Empty(pagina.FindAll(".auth-form__error"));
+        Assert.Equal(antes + 480, app.Servico<PointsService>().Points);
+    }
+
     // Job: /passe-de-batalha: the level comes from the watched hours; claiming a free tier raises the
     // balance; the premium track stays locked while the premium order is unpaid.
     [Fact]

@@ -43,6 +43,25 @@ public class PaginasTests
         Assert.Contains("+100", linha.TextContent);
     }
 
+    // Job: /creditos (boost): the member's Twitch channel is boosted for the chosen hours at 60 credits
+    // an hour (kept as saved time while the live is closed); with too few credits the program's message shows.
+    [Fact]
+    public async Task Creditos_ImpulsionaOCanalDaTwitchERecusaSemCreditos()
+    {
+        using var app = await NoShell.NovoMembroAsync();
+        var tela = Rota.Abrir(app, "/creditos");
+
+        tela.WaitForElement(".boost-options", NoShell.Espera);
+        tela.FindAll("button.boost-option")[2].Click();
+        tela.Find("button.credits-card__submit").Click();
+
+        tela.WaitForAssertion(() => Assert.Contains("Canal impulsionado por 6h!", tela.Markup), NoShell.Espera);
+        Assert.Equal("120", tela.Find(".credits-balance__value").TextContent);
+        Assert.Equal(360, (await app.Servico<PointsService>().MeuImpulsoAsync(app.Auth))!.GuardadoMinutos);
+        tela.Find("button.credits-card__submit").Click();
+        tela.WaitForAssertion(() => Assert.Equal("Você não tem créditos suficientes.", tela.Find(".auth-form__error").TextContent), NoShell.Espera);
+    }
+
     // Job: /minha-conta (display name change).
     [Fact]
     public async Task MinhaConta_TrocaONomeDeExibicao()

@@ -30,6 +30,7 @@ public partial class ChannelRail : ComponentBase, IDisposable
 
     [Inject] private ChannelStore Store { get; set; } = default!;
     [Inject] private KickAuthService KickAuth { get; set; } = default!;
+    [Inject] private ITwitchConta Twitch { get; set; } = default!;
     [Inject] private NavigationManager Nav { get; set; } = default!;
     [Inject] private SupabaseAuthService Auth { get; set; } = default!;
     [Inject] private ChatHelpService Help { get; set; } = default!;
@@ -99,7 +100,7 @@ public partial class ChannelRail : ComponentBase, IDisposable
         Store.Channels
             .Where(c => c.IsLive || MostrarOffline)
             .OrderByDescending(c => MostrarOffline && string.Equals(
-                c.Slug, KickAuth.LinkedSlug, StringComparison.OrdinalIgnoreCase))
+                c.Slug, KickAuth.LinkedSlug ?? Twitch.Login, StringComparison.OrdinalIgnoreCase))
             .ThenByDescending(c => c.IsLive)
             .ThenByDescending(c => c.IsBoosted)
             .ThenByDescending(c => c.ViewerCount)

@@ -244,7 +244,7 @@ namespace ZenneLor.Pages
             // figure and the percentage always agree.
             __builder.AddContent(81, NoAr == 0
                 ? "(ninguém no ar com impulso: paga o normal)"
-                : $"({NoAr} canal{(NoAr == 1 ? "" : "is")} no ar com impulso)");
+                : $"({NoAr} {(NoAr == 1 ? "canal" : "canais")} no ar com impulso)");
             __builder.CloseElement();
             __builder.AddMarkupContent(82, "\n        ");
             __builder.OpenElement(83, "div");

@@ -32,6 +32,7 @@ namespace ZenneLor.Shared.Components
         [Inject] private NavigationManager Nav { get; set; } = null!;
         [Inject] private TemporadasService Temporadas { get; set; } = null!;
         [Inject] private KickAuthService KickAuth { get; set; } = null!;
+        [Inject] private ITwitchConta Twitch { get; set; } = null!;
         [Inject] private SupabaseAuthService Auth { get; set; } = null!;
 
         private bool _souAdmin;
@@ -346,7 +347,7 @@ namespace ZenneLor.Shared.Components
         }
 
         /// <remarks>
-        /// O nick da Kick quando o token o conhece, senão a parte local do e-mail —
+        /// O nick da Kick (ou o login da Twitch) quando se conhece, senão a parte local do e-mail —
         /// nunca um e-mail do domínio interno usado para contas da Kick, que viraria
         /// o nome da pessoa na saudação.
         /// </remarks>
@@ -354,8 +355,9 @@ namespace ZenneLor.Shared.Components
         {
             get
             {
-                // A linked Kick nick always wins over the e-mail.
-                if (!string.IsNullOrWhiteSpace(KickAuth.LinkedSlug)) return KickAuth.LinkedSlug;
+                // A linked Kick nick, else the Twitch login, always wins over the e-mail.
+                var nick = KickAuth.LinkedSlug ?? Twitch.Login;
+                if (!string.IsNullOrWhiteSpace(nick)) return nick;
                 var email = Auth.CurrentUser?.Email;                if (email is null || !email.Contains('@') || email.EndsWith("@kick.app.example")) return "membro";
                 return email[..email.IndexOf('@')];
             }

@@ -16,6 +16,7 @@ namespace ZenneLor.Shared.Pages
     public class BancoCreditos : ComponentBase, IDisposable
     {
         [Inject] private KickAuthService KickAuth { get; set; } = default!;
+        [Inject] private ITwitchConta Twitch { get; set; } = default!;
         [Inject] private PointsService Points { get; set; } = default!;
         [Inject] private SupabaseAuthService Auth { get; set; } = default!;
 
@@ -158,9 +159,9 @@ namespace ZenneLor.Shared.Pages
             builder.AddAttribute(31, "class", "credits-card");
             builder.AddMarkupContent(32, "<h2 class=\"credits-card__title\">Impulsionar live</h2>");
 
-            // A null LinkedSlug means no linked Kick account. Only a hint renders then, and the
-            // boost form is never built.
-            var slug = KickAuth.LinkedSlug;
+            // The member's channel: the linked Kick slug, else the Twitch login. With neither, only a
+            // hint renders, and the boost form is never built.
+            var slug = KickAuth.LinkedSlug ?? Twitch.Login;
             if (slug == null)
             {
                 builder.AddMarkupContent(33, "<p class=\"credits-card__hint\">Vincule sua conta da Kick pra poder impulsionar seu canal.</p>");
