@@ -341,18 +341,21 @@ public class ChatHelpStation : ComponentBase, IDisposable
 
                 // With fewer than two lives the countdown freezes at its current value instead of
                 // resetting; it resumes from there when a second live appears.
-                if (AoVivo.Count >= 2)
+                await InvokeAsync(() =>
                 {
-                    _segundosParaTrocar--;
-                    // After 25 one-second ticks the counter hits zero, goes back to 25, and the
-                    // next channel becomes active in the same step.
-                    if (_segundosParaTrocar <= 0)
+                    if (AoVivo.Count >= 2)
                     {
-                        _segundosParaTrocar = SegundosPorLive;
-                        PassarParaProxima();
+                        _segundosParaTrocar--;
+                        // After 25 one-second ticks the counter hits zero, goes back to 25, and the
+                        // next channel becomes active in the same step.
+                        if (_segundosParaTrocar <= 0)
+                        {
+                            _segundosParaTrocar = SegundosPorLive;
+                            PassarParaProxima();
+                        }
+                        StateHasChanged();
                     }
-                    await InvokeAsync(StateHasChanged);
-                }
+                });
             }
         }, token);
     }
