@@ -137,20 +137,23 @@ public partial class ChatHelpStation : ComponentBase, IDisposable
 
                 // With fewer than two lives the counter freezes and the loop triggers no
                 // re-render.
-                if (AoVivo.Count >= 2)
+                // The loop runs on the thread pool, so the tick and the render are marshalled
+                // through InvokeAsync.
+                await InvokeAsync(() =>
                 {
-                    _segundosParaTrocar--;
-                    // After 25 ticks the counter resets and the stage advances.
-                    if (_segundosParaTrocar <= 0)
+                    if (AoVivo.Count >= 2)
                     {
-                        _segundosParaTrocar = SegundosPorLive;
-                        PassarParaProxima();
-                    }
+                        _segundosParaTrocar--;
+                        // After 25 ticks the counter resets and the stage advances.
+                        if (_segundosParaTrocar <= 0)
+                        {
+                            _segundosParaTrocar = SegundosPorLive;
+                            PassarParaProxima();
+                        }
 
-                    // The loop runs on the thread pool, so the render is marshalled through
-                    // InvokeAsync.
-                    await InvokeAsync(StateHasChanged);
-                }
+                        StateHasChanged();
+                    }
+                });
             }
         }, token);
     }
