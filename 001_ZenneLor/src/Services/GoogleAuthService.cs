@@ -42,7 +42,8 @@ public class GoogleAuthService : IGoogleLogin
     {
         LoginError = null;
         OnChange?.Invoke();
-        LoginError = await TentarAsync(auth);
+        try { LoginError = await TentarAsync(auth); }
+        catch (Exception) { LoginError = "Não deu pra entrar com o Google. Tente de novo."; }
         OnChange?.Invoke();
     }
 
