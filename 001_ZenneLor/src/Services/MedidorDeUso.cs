@@ -2,8 +2,8 @@
  * Measures the memory and processor use of this app together with every process it started,
  * directly or through descendants. ArvoreDoApp takes a Toolhelp snapshot to map each process to
  * its parent and grows a set outward from the current process id. Medir then sums working set and
- * total processor time over that set. The processor share is computed against the totals saved in
- * _cpuAntes and _quandoAntes by the previous call, so the first call always reports 0.
+ * total processor time over that set. The processor share is computed against the per-process times
+ * saved in _cpuPorProcesso and _quandoAntes by the previous call, so the first call always reports 0.
  */
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -51,15 +51,16 @@ public sealed class MedidorDeUso
     /// Together these hold the previous sample. _quandoAntes staying default marks that no sample
     /// has been taken yet.
     /// </summary>
-    private TimeSpan _cpuAntes;
     private DateTime _quandoAntes;
+    private Dictionary<int, TimeSpan> _cpuPorProcesso = new();
 
     public Leitura Medir()
     {
         var arvore = ArvoreDoApp();
 
         long memoria = 0;
-        var cpu = TimeSpan.Zero;
+        var cpuNovo = TimeSpan.Zero;
+        var atual = new Dictionary<int, TimeSpan>();
         var processos = 0;
         foreach (var id in arvore)
         {
@@ -69,7 +70,10 @@ public sealed class MedidorDeUso
             {
                 using var processo = Process.GetProcessById(id);
                 memoria += processo.WorkingSet64;
-                cpu += processo.TotalProcessorTime;
+                var tempo = processo.TotalProcessorTime;
+                var antes = _cpuPorProcesso.GetValueOrDefault(id);
+                cpuNovo += tempo >= antes ? tempo - antes : tempo;
+                atual[id] = tempo;
                 processos++;
             }
             catch (Exception e) when (e is ArgumentException
@@ -87,9 +91,9 @@ public sealed class MedidorDeUso
             // gives 4000 ms, so 200 ms of new CPU time reports 5%, clamped to the 0–100 range.
             var decorrido = (agora - _quandoAntes).TotalMilliseconds * Environment.ProcessorCount;
             if (decorrido > 0)
-                porcento = Math.Clamp((cpu - _cpuAntes).TotalMilliseconds / decorrido * 100, 0, 100);
+                porcento = Math.Clamp(cpuNovo.TotalMilliseconds / decorrido * 100, 0, 100);
         }
-        _cpuAntes = cpu;
+        _cpuPorProcesso = atual;
         _quandoAntes = agora;
 
         return new Leitura(memoria, porcento, processos);
