@@ -103,6 +103,7 @@ public class TwitchOAuthService : ITwitchConta
         try
         {
             var clientId = await ClientIdAsync();
+            if (tentativa != _tentativa) return null;
             if (string.IsNullOrEmpty(clientId))
                 return TwitchErros.Mapa["no_app_credentials"];
 
@@ -141,6 +142,7 @@ public class TwitchOAuthService : ITwitchConta
         try
         {
             var clientId = await ClientIdAsync();
+            if (tentativa != _tentativa) return;
             if (string.IsNullOrEmpty(clientId))
             {
                 LoginError = TwitchErros.Mapa["no_app_credentials"];
@@ -174,6 +176,7 @@ public class TwitchOAuthService : ITwitchConta
         try
         {
             var clientId = await ClientIdAsync();
+            if (tentativa != _tentativa) return null;
             if (string.IsNullOrEmpty(clientId))
                 return TwitchErros.Mapa["no_app_credentials"];
 
