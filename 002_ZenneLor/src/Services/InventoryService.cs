@@ -59,6 +59,7 @@ public class InventoryService
         // The balance is applied only when the response is an object with a numeric "balance"; any
         // other success shape just reloads the inventory.
         if (result is { } saldo
+            && saldo.ValueKind == JsonValueKind.Object
             && saldo.TryGetProperty("balance", out var novoSaldo)
             && novoSaldo.ValueKind == JsonValueKind.Number)
         {
