@@ -105,6 +105,10 @@ public class SupabaseAuthService
             // Corrupted session blob — drop it and continue as guest.
             await _js.InvokeVoidAsync("appStorage.set", SessionKey, "");
         }
+        catch (HttpRequestException)
+        {
+            // Offline: continue as guest and keep the stored session for the next load.
+        }
     }
 
     // Returns null on success, or an error message.
@@ -531,7 +535,7 @@ public class SupabaseAuthService
             return;
 
         // The pending blob is cleared before parsing, so it is tried only once; a corrupt or
-        // failed entry is not retried.
+        // rejected entry is not retried.
         await _js.InvokeVoidAsync("appStorage.set", PendingInviteKey, "");
 
         try
@@ -548,6 +552,11 @@ public class SupabaseAuthService
         catch (JsonException)
         {
             // Corrupted pending-invite blob — drop it and move on.
+        }
+        catch (HttpRequestException)
+        {
+            // Offline: keep the codes for the next sign-in.
+            await _js.InvokeVoidAsync("appStorage.set", PendingInviteKey, raw);
         }
     }
 
