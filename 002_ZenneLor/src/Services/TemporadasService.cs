@@ -84,7 +84,8 @@ public class TemporadasService
         // Each read falls back to the value already held, so a failed or non-success call keeps
         // the previous data rather than blanking the screen; on the very first load a failure
         // leaves the property null.
-        Apoio = await LerAsync<Temporada>(auth, "get_ranking_apoio") ?? Apoio;
+        var apoio = await LerAsync<Temporada>(auth, "get_ranking_apoio");
+        Apoio = apoio ?? Apoio;
         Indicacao = await LerAsync<Temporada>(auth, "get_ranking_indicacao") ?? Indicacao;
         HallDaFama = await LerAsync<Hall>(auth, "get_hall_da_fama") ?? HallDaFama;
         MinhaJornada = await LerAsync<Jornada>(auth, "get_minha_jornada") ?? MinhaJornada;
@@ -95,7 +96,7 @@ public class TemporadasService
 
         // Only a successful support ranking stamps the load time, so if that read fails the next
         // call retries all five reads instead of waiting out the 24-hour window.
-        if (Apoio is not null) _carregadoEm = DateTimeOffset.UtcNow;
+        if (apoio is not null) _carregadoEm = DateTimeOffset.UtcNow;
         // HasLoaded becomes true even when every read failed, so it means "an attempt finished",
         // not "data is present".
         HasLoaded = true;
