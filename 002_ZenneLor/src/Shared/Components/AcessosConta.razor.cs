@@ -174,10 +174,12 @@ public class AcessosConta : ComponentBase
         }
 
         _ocupado = null;
+        var erroEncerrar = _erro;
         // Reloading after every attempt, successful or not, keeps the list in sync with the
-        // server. Carregar only sets _erro on failure, so a disconnect error set above survives a
-        // successful reload and shows under the list.
+        // server. Carregar clears _erro on success, so a disconnect error set above is restored
+        // after a successful reload and shows under the list.
         await Carregar();
+        _erro ??= erroEncerrar;
     }
 
     /// <summary>
