@@ -310,7 +310,7 @@ namespace ZenneLor.Shared.Components
                 _adminCache = (usuario, admin);
                 return admin;
             }
-            catch (HttpRequestException)
+            catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
             {
                 return false;
             }
