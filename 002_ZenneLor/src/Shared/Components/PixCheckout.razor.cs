@@ -334,7 +334,7 @@ public class PixCheckout : ComponentBase, IDisposable
                 // Sem internet, ou a consulta falhou: tenta de novo no próximo
                 // tempo do relógio. Deixar a exceção escapar aqui derrubaria o
                 // componente inteiro em segundo plano.
-                catch (HttpRequestException) { }
+                catch (Exception) { }
             }
         }
     }
