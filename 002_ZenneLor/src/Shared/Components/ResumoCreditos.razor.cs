@@ -329,13 +329,14 @@ public class ResumoCreditos : ComponentBase
             return;
         }
 
+        var dias = _dias;
         try
         {
             using var request = new HttpRequestMessage(
                 HttpMethod.Post,
                 "/rest/v1/rpc/get_resumo_creditos")
             {
-                Content = JsonContent.Create(new { p_dias = _dias }),
+                Content = JsonContent.Create(new { p_dias = dias }),
             };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Auth.AccessToken);
 
@@ -349,7 +350,14 @@ public class ResumoCreditos : ComponentBase
             }
 
             // A successful load replaces the data and clears any previous error.
-            _dados = await response.Content.ReadFromJsonAsync<Resumo>();
+            var dados = await response.Content.ReadFromJsonAsync<Resumo>();
+            // A response for a period that is no longer selected is discarded.
+            if (dias != _dias)
+            {
+                return;
+            }
+
+            _dados = dados;
             _erro = null;
         }
         catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException or TaskCanceledException)
