@@ -56,13 +56,14 @@ namespace ZenneLor.Shared.Pages
             // click can't send the same boost twice.
             _boostBusy = true;
 
-            // Sends the hours selected at click time. The success message reads _boostHours after
-            // the await, so changing the option mid-request would show the new value.
-            var error = await Points.BoostAsync(Auth, _boostHours);
+            // Sends the hours selected at click time. The success message uses the same captured
+            // value, so changing the option mid-request doesn't alter it.
+            var boostHours = _boostHours;
+            var error = await Points.BoostAsync(Auth, boostHours);
 
             _boostBusy = false;
             if (error == null)
-                _boostSuccess = $"Canal impulsionado por {_boostHours}h!";
+                _boostSuccess = $"Canal impulsionado por {boostHours}h!";
             else
                 _boostError = error;
         }
