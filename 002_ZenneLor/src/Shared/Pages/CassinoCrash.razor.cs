@@ -720,6 +720,7 @@ public class CassinoCrash : ComponentBase, IDisposable
         }
         // Counters restart on every start, so the figures shown cover only the current session.
         _autoAtivo = true;
+        _autoRetirar = true;
         _autoFeitas = 0;
         _autoSaldo = 0;
         _autoAviso = null;
