@@ -650,7 +650,7 @@ namespace ZenneLor.Shared.Pages
             var error = await Tasks.AcceptAsync(Auth, task.Id);
             // Cleared whether or not the check failed, so the button can be pressed again to
             // retry.
-            _acceptBusyId = null;
+            if (_acceptBusyId == task.Id) _acceptBusyId = null;
             if (error is not null)
             {
                 _acceptErrorId = task.Id;
