@@ -664,9 +664,9 @@ namespace ZenneLor.Shared.Pages
 
             var error = await Tasks.AcceptAsync(Auth, task.Id);
 
-            // The busy id is cleared on both success and failure, so the button is enabled again
-            // either way.
-            _acceptBusyId = null;
+            // The busy id, if it still belongs to this task, is cleared on both success and
+            // failure, so the button is enabled again either way.
+            if (_acceptBusyId == task.Id) _acceptBusyId = null;
             if (error != null)
             {
                 _acceptErrorId = task.Id;
