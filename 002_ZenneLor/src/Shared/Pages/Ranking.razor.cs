@@ -91,7 +91,7 @@ public partial class Ranking : ComponentBase, IDisposable
         // Relógio da temporada, e um refresh dos pontos a cada minuto.
         _relogio = new Timer(_ =>
         {
-            if (++_segundos % 60 == 0) _ = Temporadas.RefreshAsync(Auth);
+            if (++_segundos % 60 == 0) _ = InvokeAsync(() => Temporadas.RefreshAsync(Auth));
             _ = InvokeAsync(StateHasChanged);
         }, null, 1000, 1000);
 
