@@ -173,7 +173,7 @@ public class AcessosConta : ComponentBase
             _erro = "Sem conexão. Tente de novo em instantes.";
         }
 
-        _ocupado = null;
+        if (_ocupado == id) _ocupado = null;
         var erroEncerrar = _erro;
         // Reloading after every attempt, successful or not, keeps the list in sync with the
         // server. Carregar clears _erro on success, so a disconnect error set above is restored

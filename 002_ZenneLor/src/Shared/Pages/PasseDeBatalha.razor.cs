@@ -743,7 +743,7 @@ public class PasseDeBatalha : ComponentBase, IDisposable
         _claimingTier = tier;
         StateHasChanged();
         string? err = await BattlePass.ClaimAsync(Auth, tier);
-        _claimingTier = null;
+        if (_claimingTier == tier) _claimingTier = null;
         await ShowToastAsync(err ?? $"Resgatado! Nível {tier} agora é seu.");
     }
 
@@ -752,7 +752,7 @@ public class PasseDeBatalha : ComponentBase, IDisposable
         _claimingPremiumTier = tier;
         StateHasChanged();
         string? err = await BattlePass.ClaimPremiumAsync(Auth, tier);
-        _claimingPremiumTier = null;
+        if (_claimingPremiumTier == tier) _claimingPremiumTier = null;
         await ShowToastAsync(err ?? $"Resgatado! Nível {tier} premium agora é seu.");
     }
 
