@@ -39,9 +39,12 @@ public partial class ContaPausada
         _ocupado = true;
         // A null result means the link went out and switches to the sent view; any other string is
         // shown as the error.
-        _erro = await Conta.PedirReativacaoAsync(Auth, _email);
+        var email = _email;
+        _erro = await Conta.PedirReativacaoAsync(Auth, email);
         _ocupado = false;
         _enviado = _erro == null;
+        // The sent view names the address the link went to, even if the field changed meanwhile.
+        if (_enviado) _email = email;
     }
 
     async Task JaConfirmei()
