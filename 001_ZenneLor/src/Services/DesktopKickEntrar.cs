@@ -31,7 +31,8 @@ public class DesktopKickEntrar : IKickEntrar
     {
         LoginError = null;
         OnChange?.Invoke();
-        LoginError = await _oauth.EntrarAsync(auth);
+        try { LoginError = await _oauth.EntrarAsync(auth); }
+        catch (Exception) { LoginError = "Não deu pra entrar com a Kick. Tente de novo."; }
         OnChange?.Invoke();
     }
 }

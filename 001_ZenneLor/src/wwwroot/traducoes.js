@@ -739,6 +739,7 @@ window.ltlTraducoes = {
 "Não deu pra copiar. Selecione o código na mão.": ["Couldn't copy. Select the code by hand.", "No se pudo copiar. Selecciona el código a mano."],
 "Não deu pra desconectar agora. Tente de novo.": ["Couldn't disconnect right now. Try again.", "No se pudo desconectar ahora. Inténtalo de nuevo."],
 "Não deu pra entrar com o Google. Tente de novo.": ["Couldn't sign in with Google. Try again.", "No se pudo iniciar sesión con Google. Inténtalo de nuevo."],
+"Não deu pra entrar com a Kick. Tente de novo.": ["Couldn't sign in with Kick. Try again.", "No se pudo iniciar sesión con Kick. Inténtalo de nuevo."],
 "Não deu pra enviar agora.": ["Couldn't send right now.", "No se pudo enviar ahora."],
 "Não deu pra enviar agora. Tente de novo em instantes.": ["Couldn't send right now. Try again in a moment.", "No se pudo enviar ahora. Inténtalo de nuevo en un momento."],
 "Não deu pra equipar agora. Tenta de novo em instantes.": ["Couldn't equip right now. Try again in a moment.", "No se pudo equipar ahora. Inténtalo de nuevo en un momento."],
