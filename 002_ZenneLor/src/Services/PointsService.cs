@@ -76,10 +76,9 @@ public class PointsService
         }
 
         await LoadPointsAsync(auth);
-        await LoadTransactionsAsync(auth);
         // Snapshot taken after both loads, so a later refresh refetches history only if the
-        // balance has moved since.
-        _saldoAnterior = Points;
+        // balance has moved since, or if this history read failed.
+        if (await LoadTransactionsAsync(auth)) _saldoAnterior = Points;
         HasLoaded = true;
         OnChange?.Invoke();
         if (!_laçoLigado)
@@ -297,7 +296,7 @@ public class PointsService
         }
     }
 
-    private async Task LoadTransactionsAsync(SupabaseAuthService auth)
+    private async Task<bool> LoadTransactionsAsync(SupabaseAuthService auth)
     {
         var url = "/rest/v1/credit_transactions"
             + "?select=type,amount,description,balance_after,created_at"
@@ -325,13 +324,13 @@ public class PointsService
         using var response = await _http.SendAsync(request);
         if (!response.IsSuccessStatusCode)
         {
-            return;
+            return false;
         }
 
         var recentes = await response.Content.ReadFromJsonAsync<List<CreditTransaction>>();
         if (recentes is null)
         {
-            return;
+            return false;
         }
 
         // New rows go first, Distinct uses CreditTransaction's equality to drop rows found in both
@@ -341,6 +340,7 @@ public class PointsService
                 .OrderByDescending(t => t.CreatedAt).Take(LinhasDoExtrato).ToList()
             : recentes;
         _extratoDe = auth.CurrentUser?.Id;
+        return true;
     }
 
     /// <summary>
@@ -359,8 +359,7 @@ public class PointsService
         // update _saldoAnterior, so the next refresh also reloads history.
         if (Points != _saldoAnterior)
         {
-            await LoadTransactionsAsync(auth);
-            _saldoAnterior = Points;
+            if (await LoadTransactionsAsync(auth)) _saldoAnterior = Points;
         }
         // Raised even when nothing changed.
         OnChange?.Invoke();
