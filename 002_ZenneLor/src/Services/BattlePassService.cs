@@ -206,7 +206,7 @@ public class BattlePassService
             PremiumClaimedTiers.Clear();
             foreach (int tier in result.ClaimedPremium ?? new List<int>()) PremiumClaimedTiers.Add(tier);
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             // Sem status do servidor, o estado local fica como estava.
         }

@@ -119,7 +119,7 @@ public class CheckinService
                 Streak = status.Streak;
             }
         }
-        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException) { }
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException or TaskCanceledException) { }
     }
 
     private record CheckinStatus(

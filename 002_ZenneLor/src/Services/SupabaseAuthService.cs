@@ -105,7 +105,7 @@ public class SupabaseAuthService
             // Corrupted session blob — drop it and continue as guest.
             await _js.InvokeVoidAsync("appStorage.set", SessionKey, "");
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             // Offline: continue as guest and keep the stored session for the next load.
         }
@@ -246,7 +246,7 @@ public class SupabaseAuthService
                         : $"A {provedor} recusou o login. Tente de novo.",
             };
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             return "Sem conexão. Tente de novo.";
         }
@@ -275,7 +275,7 @@ public class SupabaseAuthService
                     await EsquecerConviteDoLinkAsync();
             }
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             // Offline: keep the flag as it was.
             return;
@@ -340,7 +340,7 @@ public class SupabaseAuthService
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
                 using var _ = await _http.SendAsync(request);
             }
-            catch (HttpRequestException)
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
             {
                 // Offline: limpar localmente já basta.
             }
@@ -520,7 +520,7 @@ public class SupabaseAuthService
         {
             using var _ = await _http.SendAsync(request);
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             // Offline: o próximo acesso tenta de novo.
         }
@@ -553,7 +553,7 @@ public class SupabaseAuthService
         {
             // Corrupted pending-invite blob — drop it and move on.
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             // Offline: keep the codes for the next sign-in.
             await _js.InvokeVoidAsync("appStorage.set", PendingInviteKey, raw);
@@ -588,7 +588,7 @@ public class SupabaseAuthService
         {
             using var _ = await _http.SendAsync(request);
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             // Silently ignored offline — the referral is optional.
         }
