@@ -36,7 +36,16 @@ public class AccountService(HttpClient http)
         request.Headers.Authorization = new AuthenticationHeaderValue(
             "Bearer", auth.AccessToken);
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return "Sem conexão. Tente de novo em instantes.";
+        }
+        using var response = sent;
         // Every non-success status is reported as a name-rule error, whatever the real cause.
         if (!response.IsSuccessStatusCode) return "Nome inválido • use até 40 caracteres.";
 

@@ -87,7 +87,15 @@ public class InventoryService
         };
 
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
-        var response = await _http.SendAsync(request);
+        HttpResponseMessage response;
+        try
+        {
+            response = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return (null, "Não deu pra usar agora. Tenta de novo em instantes.");
+        }
 
         using (response)
         {

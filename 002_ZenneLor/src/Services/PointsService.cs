@@ -158,7 +158,16 @@ public class PointsService
         };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return "Não deu pra completar agora. Tenta de novo em instantes.";
+        }
+        using var response = sent;
         if (!response.IsSuccessStatusCode)
         {
             // The server's error code is turned into a friendly message, or the generic one if the
@@ -197,7 +206,16 @@ public class PointsService
         request.Headers.Authorization = new AuthenticationHeaderValue(
             "Bearer", auth.AccessToken);
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return ("Não deu pra resgatar agora.", 0);
+        }
+        using var response = sent;
         if (!response.IsSuccessStatusCode)
         {
             // Credits are reported as 0 whenever a message is returned.
@@ -259,7 +277,16 @@ public class PointsService
         };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return "Não deu pra salvar agora. Tenta de novo em instantes.";
+        }
+        using var response = sent;
         if (!response.IsSuccessStatusCode)
         {
             // The error body is not read here; on failure AutoBoostEnabled keeps its old value.

@@ -116,38 +116,47 @@ public class SupabaseAuthService
     {
         RequiresEmailConfirmation = false;
 
-        if (!await IsInviteCodeValidAsync(inviteCode))
-            return "Código de indicação inválido. Confira com quem te indicou.";
-
-        const string confirmationRedirect = "https://zennelor.example/confirmado.html";
-        var response = await _http.PostAsJsonAsync(
-            $"/auth/v1/signup?redirect_to={Uri.EscapeDataString(confirmationRedirect)}",
-            new { email, password, data = new { invite_code = inviteCode, referred_by_code = referredByCode } });
-
-        if (!response.IsSuccessStatusCode)
-            return await ExtractErrorAsync(response);
-
-        var payload = await response.Content.ReadFromJsonAsync<TokenResponse>();
-        // With email confirmation on, the server answers without a session, so the codes cannot be
-        // redeemed yet and are kept in storage for TryRedeemPendingInviteAsync at first sign-in.
-        if (payload?.AccessToken is null)
+        try
         {
-            // Email confirmation is enabled: keep the codes until the first sign-in.
-            await SavePendingInviteAsync(inviteCode, referredByCode);
-            RequiresEmailConfirmation = true;
-            return null;
-        }
+            if (!await IsInviteCodeValidAsync(inviteCode))
+                return "Código de indicação inválido. Confira com quem te indicou.";
 
-        // The invite is redeemed before the session is applied, as ApplyExternalTokensAsync does, so
-        // the invite check that the session's OnChange starts already finds it. A session without a
-        // redeemed invite is not kept: the user is signed out and receives the error.
-        AccessToken = payload.AccessToken;
-        if (!await RedeemInviteCodeAsync(inviteCode))
-        {
-            await SignOutAsync();
-            return "Não consegui confirmar o código. Tente de novo.";
+            const string confirmationRedirect = "https://zennelor.example/confirmado.html";
+            var response = await _http.PostAsJsonAsync(
+                $"/auth/v1/signup?redirect_to={Uri.EscapeDataString(confirmationRedirect)}",
+                new { email, password, data = new { invite_code = inviteCode, referred_by_code = referredByCode } });
+
+            if (!response.IsSuccessStatusCode)
+                return await ExtractErrorAsync(response);
+
+            var payload = await response.Content.ReadFromJsonAsync<TokenResponse>();
+            // With email confirmation on, the server answers without a session, so the codes cannot be
+            // redeemed yet and are kept in storage for TryRedeemPendingInviteAsync at first sign-in.
+            if (payload?.AccessToken is null)
+            {
+                // Email confirmation is enabled: keep the codes until the first sign-in.
+                await SavePendingInviteAsync(inviteCode, referredByCode);
+                RequiresEmailConfirmation = true;
+                return null;
+            }
+
+            // The invite is redeemed before the session is applied, as ApplyExternalTokensAsync does, so
+            // the invite check that the session's OnChange starts already finds it. A session without a
+            // redeemed invite is not kept: the user is signed out and receives the error.
+            AccessToken = payload.AccessToken;
+            if (!await RedeemInviteCodeAsync(inviteCode))
+            {
+                await SignOutAsync();
+                return "Não consegui confirmar o código. Tente de novo.";
+            }
+            await ApplySessionAsync(payload);
         }
-        await ApplySessionAsync(payload);
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            // As above, a session whose invite was not redeemed is not kept.
+            AccessToken = null;
+            return "Sem conexão. Tente de novo.";
+        }
 
         // The referral is optional; its outcome never affects the sign-up result.
         if (!string.IsNullOrWhiteSpace(referredByCode))
@@ -160,9 +169,17 @@ public class SupabaseAuthService
     {
         BannedMessage = null;
 
-        var response = await _http.PostAsJsonAsync(
-            "/auth/v1/token?grant_type=password",
-            new { email, password });
+        HttpResponseMessage response;
+        try
+        {
+            response = await _http.PostAsJsonAsync(
+                "/auth/v1/token?grant_type=password",
+                new { email, password });
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return "Sem conexão. Tente de novo.";
+        }
 
         if (!response.IsSuccessStatusCode)
         {
@@ -292,13 +309,20 @@ public class SupabaseAuthService
     // Returns null on success, or an error message.
     public async Task<string?> RedeemPendingInviteCodeAsync(string code)
     {
-        if (!await IsInviteCodeValidAsync(code))
-            return "Código de indicação inválido. Confira com quem te indicou.";
+        try
+        {
+            if (!await IsInviteCodeValidAsync(code))
+                return "Código de indicação inválido. Confira com quem te indicou.";
 
-        // Validation runs first so that an unknown code gets its own message, separate from a
-        // failed redemption.
-        if (!await RedeemInviteCodeAsync(code))
-            return "Não consegui confirmar o código. Tente de novo.";
+            // Validation runs first so that an unknown code gets its own message, separate from a
+            // failed redemption.
+            if (!await RedeemInviteCodeAsync(code))
+                return "Não consegui confirmar o código. Tente de novo.";
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return "Sem conexão. Tente de novo.";
+        }
 
         await ResgatarCadastroPendenteAsync();
 
@@ -318,9 +342,17 @@ public class SupabaseAuthService
 
     public async Task<string?> RequestPasswordResetAsync(string email)
     {
-        var response = await _http.PostAsJsonAsync(
-            $"/auth/v1/recover?redirect_to={Uri.EscapeDataString("https://sala.zennelor.example/nova-senha")}",
-            new { email });
+        HttpResponseMessage response;
+        try
+        {
+            response = await _http.PostAsJsonAsync(
+                $"/auth/v1/recover?redirect_to={Uri.EscapeDataString("https://sala.zennelor.example/nova-senha")}",
+                new { email });
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return "Sem conexão. Tente de novo.";
+        }
 
         if (!response.IsSuccessStatusCode)
             return await ExtractErrorAsync(response);
