@@ -54,7 +54,16 @@ public class BattlePassService
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
         request.Content = JsonContent.Create(new { p_tier = tier });
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return "Não deu pra resgatar agora. Tenta de novo em instantes.";
+        }
+        using var response = sent;
 
         if (!response.IsSuccessStatusCode)
             return "Não deu pra resgatar agora. Tenta de novo em instantes.";
@@ -85,7 +94,16 @@ public class BattlePassService
         using var request = new HttpRequestMessage(HttpMethod.Post, "/rest/v1/rpc/claim_all_battle_pass_tiers");
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return (0, "Não deu pra resgatar agora. Tenta de novo em instantes.");
+        }
+        using var response = sent;
         if (!response.IsSuccessStatusCode)
             return (0, "Não deu pra resgatar agora. Tenta de novo em instantes.");
 
@@ -134,7 +152,16 @@ public class BattlePassService
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
         request.Content = JsonContent.Create(new { p_tier = tier });
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return "Não deu pra resgatar agora. Tenta de novo em instantes.";
+        }
+        using var response = sent;
         if (!response.IsSuccessStatusCode)
             return "Não deu pra resgatar agora. Tenta de novo em instantes.";
 
@@ -157,7 +184,16 @@ public class BattlePassService
         using var request = new HttpRequestMessage(HttpMethod.Post, "/rest/v1/rpc/claim_all_premium_battle_pass_tiers");
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return (0, "Não deu pra resgatar agora. Tenta de novo em instantes.");
+        }
+        using var response = sent;
         if (!response.IsSuccessStatusCode)
             return (0, "Não deu pra resgatar agora. Tenta de novo em instantes.");
 

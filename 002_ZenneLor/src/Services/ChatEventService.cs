@@ -144,7 +144,16 @@ public class ChatEventService
         };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            return "Não deu pra receber os créditos agora. Tenta de novo em instantes.";
+        }
+        using var response = sent;
 
         if (!response.IsSuccessStatusCode)
             return await ExtractErrorAsync(response);

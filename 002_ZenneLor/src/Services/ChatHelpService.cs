@@ -81,7 +81,16 @@ public class ChatHelpService
             : new HttpRequestMessage(HttpMethod.Post, "/rest/v1/rpc/claim_chat_help") { Content = JsonContent.Create(new { p_slug = slug }) };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return new ChatHelpResult(false, Error: "Mensagem enviada, mas não deu pra creditar agora.");
+        }
+        using var response = sent;
 
         // A 404 is checked before the general failure path because it means the claim RPC is not
         // present in the database, not that the claim was refused.
@@ -147,7 +156,7 @@ public class ChatHelpService
 
             return "A Twitch não aceitou a mensagem agora. Tente de novo.";
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             // Only transport failures become the no-connection text; other exceptions propagate to
             // the caller.

@@ -70,7 +70,16 @@ public class TasksService
         request.Content = JsonContent.Create(
             new { p_reward = reward, p_max_slots = maxSlots, p_duration_hours = durationHours, p_task_type = TaskKinds.ToDbValue(requirement) });
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return "Não deu pra completar agora. Tenta de novo em instantes.";
+        }
+        using var response = sent;
         // Only creation maps 404 to a setup message. This check must come before the success
         // check, or the 404 would go to ExtractErrorAsync.
         if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
@@ -104,7 +113,16 @@ public class TasksService
 
         // Here a 404 gets no special case and goes through ExtractErrorAsync like any other
         // failure.
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return "Não deu pra completar agora. Tenta de novo em instantes.";
+        }
+        using var response = sent;
         if (!response.IsSuccessStatusCode)
         {
             return await ExtractErrorAsync(response, AcceptErrorMessages);
@@ -124,7 +142,16 @@ public class TasksService
         using var request = new HttpRequestMessage(HttpMethod.Post, "/rest/v1/rpc/get_tasks_dashboard");
         request.Headers.Authorization = new("Bearer", auth.AccessToken);
 
-        using var response = await _http.SendAsync(request);
+        HttpResponseMessage sent;
+        try
+        {
+            sent = await _http.SendAsync(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return;
+        }
+        using var response = sent;
         if (!response.IsSuccessStatusCode)
         {
             return;
