@@ -101,6 +101,23 @@ public class CassinoTests
             pagina.WaitForAssertion(() => Assert.Equal("explodiu", pagina.Find(".crash-graph__state").TextContent));
     }
 
+    // Rule: the automatic mode always bets with its cash-out target, even when "Retirar sozinho" was
+    // unticked after "Entrar sozinho" was ticked.
+    [Fact]
+    public async Task Crash_AutomaticoApostaSempreComRetirada()
+    {
+        using var app = await AppComContaAsync();
+        var crash = app.Servico<CrashService>();
+        var pagina = app.Render<CassinoCrash>();
+
+        await pagina.InvokeAsync(() => pagina.FindAll("input[type=checkbox]")[1].Change(true)); // Entrar sozinho
+        await pagina.InvokeAsync(() => pagina.FindAll("input[type=checkbox]")[0].Change(false)); // Retirar sozinho
+        await pagina.InvokeAsync(() => EntrarTests.Botao(pagina, "Ligar automático").Click());
+
+        pagina.WaitForAssertion(() => Assert.NotNull(crash.State?.MyBet), TimeSpan.FromSeconds(90));
+        Assert.Equal(2m, crash.State!.MyBet!.AutoCashout);
+    }
+
     // Job: mines (CassinoMines): start a round, open a clean cell, cash out with the multiplier paid.
     [Fact]
     public async Task Mines_ComecaAbreCasaESai()
@@ -177,16 +194,17 @@ public class CassinoTests
         Assert.Equal("Você já usou o giro grátis de hoje. Volte amanhã ou compre um giro.", (await roleta.SpinAsync(auth, false)).Error);
     }
 
-    // Rules: a 404 means the game's SQL is not installed (its own setup message); an unknown code gets the generic text.
+    // Rules: a 404 means the game's SQL is not installed (its own setup message); an unknown code, or no
+    // answer at all, gets the generic text.
     [Fact]
     public async Task Jogos_404PedeInstalarECodigoDesconhecidoEGenerico()
     {
         using var app = new AppDeTeste();
         await app.NovaContaAsync();
         var auth = app.Auth;
-        async Task<string[]> Todos(HttpStatusCode status, string corpo)
+        Task<string[]> Todos(HttpStatusCode status, string corpo) => Com(Responde(status, corpo));
+        async Task<string[]> Com(HttpClient http)
         {
-            var http = Responde(status, corpo);
             return
             [
                 (await new CasinoService(http).PlaySlotsAsync(auth, 10)).Error!,
@@ -210,6 +228,7 @@ public class CassinoTests
             "Não deu pra jogar agora. Tenta de novo em instantes.",
             "Não deu pra girar agora. Tenta de novo em instantes.",
         ], await Todos(HttpStatusCode.BadRequest, """{"code":"P0001","message":"codigo_novo"}"""));
+        Assert.Equal(await Todos(HttpStatusCode.BadRequest, "{}"), await Com(Backend.SemRede()));
     }
 
     // Rule: the mines pay table on the page is 0.97 × Π (25−i)/(25−m−i) over the cells opened, to two places.

@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using AngleSharp.Dom;
 using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 using ZenneLor.Services;
 using ZenneLor.Shared.Components;
 using ZenneLor.Tests.Apoio;
@@ -52,6 +53,20 @@ public class EntrarTests
         await tela.Find("form").SubmitAsync();
         tela.WaitForAssertion(() => Assert.True(app.Auth.IsAuthenticated));
         Assert.Equal(email, app.Auth.CurrentUser!.Email);
+    }
+
+    // With the server unreachable, signing in shows "Sem conexão" and the form can be sent again.
+    [Fact]
+    public async Task Entrar_SemConexao_MostraMensagem()
+    {
+        using var app = new AppDeTeste();
+        app.Services.AddSingleton(Backend.SemRede());
+        var tela = app.Render<AuthScreen>();
+        tela.Find("input[type=email]").Input("alguem@zennelor.test");
+        tela.Find("input[type=password]").Input("senha-forte-1");
+        await tela.Find("form").SubmitAsync();
+        tela.WaitForAssertion(() => Assert.Equal("Sem conexão. Tente de novo.", tela.Find("p.auth-form__error").TextContent));
+        Assert.False(tela.Find("button[type=submit]").HasAttribute("disabled"));
     }
 
     // Job: sign-up with a member's referral code (referredByCode): the member's dashboard lists the new account.

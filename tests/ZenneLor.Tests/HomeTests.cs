@@ -114,7 +114,7 @@ public class HomeTests
     }
 
     // Check-in rules: the reward is 5 × the streak day, capped from day 30; a second check-in on the
-    // same day is refused with its own message.
+    // same day is refused with its own message, and so is one with the server unreachable.
     [Fact]
     public async Task Checkin_RendimentoPorDiaESegundoCheckinNoDia()
     {
@@ -128,6 +128,8 @@ public class HomeTests
         Assert.Null(await checkin.CheckInAsync(app.Auth, pontos));
         Assert.Equal(CheckinService.CreditsForDay(1), checkin.LastCredits);
         Assert.Equal("Você já fez o check-in de hoje.", await checkin.CheckInAsync(app.Auth, pontos));
+        Assert.Equal("Não deu pra confirmar agora. Tenta de novo em instantes.",
+            await new CheckinService(Backend.SemRede()).CheckInAsync(app.Auth, pontos));
     }
 
     // ChannelStore rules: only channels live AND boosted are in the feed (the seed has one live

@@ -92,7 +92,8 @@ public class InicioTests
         Assert.Single(servidor.Vistos, v => v.StartsWith("/rest/v1/rpc/has_redeemed_invite "));
     }
 
-    // A stored session that is not JSON once opened is dropped; one whose refresh the server refuses leaves a guest.
+    // A stored session that is not JSON once opened is dropped; one whose refresh the server refuses leaves a guest;
+    // with the server unreachable or timing out the start goes on as a guest and keeps the session for the next one.
     [Fact]
     public async Task Sessao_GuardadaInvalida_FicaVisitante()
     {
@@ -109,6 +110,15 @@ public class InicioTests
         {
             await app.Auth.InitializeAsync();
             Assert.False(app.Auth.IsAuthenticated);
+        }
+
+        var guardada = armazem[ChaveDaSessao] = SessaoProtegida.Proteger("""{"RefreshToken":"guardado"}""");
+        foreach (var http in new[] { Backend.SemRede(), new Servidor((_, _) => throw new TaskCanceledException()).Cliente() })
+        {
+            var auth = new SupabaseAuthService(http, new JsDoApp(armazem));
+            await auth.InitializeAsync();
+            Assert.False(auth.IsAuthenticated);
+            Assert.Equal(guardada, armazem[ChaveDaSessao]);
         }
     }
 }

@@ -25,12 +25,21 @@ public static class Backend
         return dir?.FullName ?? throw new InvalidOperationException("ZenneLor.slnx not found");
     }
 
-    private static string Iniciar()
+    /// <summary>A client whose server is unreachable: a free 127.0.0.1 port that nothing listens on.</summary>
+    public static HttpClient SemRede() => new() { BaseAddress = new Uri($"http://127.0.0.1:{PortaLivre()}") };
+
+    private static int PortaLivre()
     {
         var escuta = new TcpListener(IPAddress.Loopback, 0);
         escuta.Start();
         var porta = ((IPEndPoint)escuta.LocalEndpoint).Port;
         escuta.Stop();
+        return porta;
+    }
+
+    private static string Iniciar()
+    {
+        var porta = PortaLivre();
         // Same configuration folder (Debug/Release) as this test assembly.
         var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var dll = Path.Combine(Raiz, "stubs", "Supabase", "bin", config, "net10.0", "StubSupabase.dll");
