@@ -36,16 +36,8 @@ public class AccountService(HttpClient http)
         request.Headers.Authorization = new AuthenticationHeaderValue(
             "Bearer", auth.AccessToken);
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return "Sem conexão. Tente de novo em instantes.";
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return "Sem conexão. Tente de novo em instantes.";
         // Every non-success status is reported as a name-rule error, whatever the real cause.
         if (!response.IsSuccessStatusCode) return "Nome inválido • use até 40 caracteres.";
 

@@ -54,16 +54,8 @@ public class BattlePassService
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
         request.Content = JsonContent.Create(new { p_tier = tier });
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return "Não deu pra resgatar agora. Tenta de novo em instantes.";
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return "Não deu pra resgatar agora. Tenta de novo em instantes.";
 
         if (!response.IsSuccessStatusCode)
             return "Não deu pra resgatar agora. Tenta de novo em instantes.";
@@ -94,16 +86,8 @@ public class BattlePassService
         using var request = new HttpRequestMessage(HttpMethod.Post, "/rest/v1/rpc/claim_all_battle_pass_tiers");
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return (0, "Não deu pra resgatar agora. Tenta de novo em instantes.");
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return (0, "Não deu pra resgatar agora. Tenta de novo em instantes.");
         if (!response.IsSuccessStatusCode)
             return (0, "Não deu pra resgatar agora. Tenta de novo em instantes.");
 
@@ -152,16 +136,8 @@ public class BattlePassService
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
         request.Content = JsonContent.Create(new { p_tier = tier });
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return "Não deu pra resgatar agora. Tenta de novo em instantes.";
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return "Não deu pra resgatar agora. Tenta de novo em instantes.";
         if (!response.IsSuccessStatusCode)
             return "Não deu pra resgatar agora. Tenta de novo em instantes.";
 
@@ -184,16 +160,8 @@ public class BattlePassService
         using var request = new HttpRequestMessage(HttpMethod.Post, "/rest/v1/rpc/claim_all_premium_battle_pass_tiers");
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return (0, "Não deu pra resgatar agora. Tenta de novo em instantes.");
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return (0, "Não deu pra resgatar agora. Tenta de novo em instantes.");
         if (!response.IsSuccessStatusCode)
             return (0, "Não deu pra resgatar agora. Tenta de novo em instantes.");
 

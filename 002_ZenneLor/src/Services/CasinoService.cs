@@ -67,16 +67,8 @@ public class CasinoService
             Content = JsonContent.Create(body)
         };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return (null, "Não deu pra jogar agora. Tenta de novo em instantes.");
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return (null, "Não deu pra jogar agora. Tenta de novo em instantes.");
         // A 404 means the RPC function does not exist in the database, so it gets its own setup
         // message before the body is read.
         if (response.StatusCode == System.Net.HttpStatusCode.NotFound)

@@ -144,16 +144,8 @@ public class ChatEventService
         };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
-        {
-            return "Não deu pra receber os créditos agora. Tenta de novo em instantes.";
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return "Não deu pra receber os créditos agora. Tenta de novo em instantes.";
 
         if (!response.IsSuccessStatusCode)
             return await ExtractErrorAsync(response);

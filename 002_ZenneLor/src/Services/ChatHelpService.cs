@@ -81,16 +81,8 @@ public class ChatHelpService
             : new HttpRequestMessage(HttpMethod.Post, "/rest/v1/rpc/claim_chat_help") { Content = JsonContent.Create(new { p_slug = slug }) };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return new ChatHelpResult(false, Error: "Mensagem enviada, mas não deu pra creditar agora.");
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return new ChatHelpResult(false, Error: "Mensagem enviada, mas não deu pra creditar agora.");
 
         // A 404 is checked before the general failure path because it means the claim RPC is not
         // present in the database, not that the claim was refused.

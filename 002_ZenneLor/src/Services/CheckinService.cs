@@ -63,14 +63,8 @@ public class CheckinService
 
         using var request = new HttpRequestMessage(HttpMethod.Post, "/rest/v1/rpc/daily_checkin");
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", auth.AccessToken);
-        HttpResponseMessage? sent = null;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { }
-        if (sent is null) return "Não deu pra confirmar agora. Tenta de novo em instantes.";
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return "Não deu pra confirmar agora. Tenta de novo em instantes.";
 
         // A 404 here means the daily_checkin function does not exist in the database, not that the
         // user is missing.

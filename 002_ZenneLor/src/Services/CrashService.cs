@@ -64,15 +64,8 @@ public class CrashService
 
         using var request = new HttpRequestMessage(HttpMethod.Post, $"/rest/v1/rpc/{function}") { Content = JsonContent.Create(body) };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
-        HttpResponseMessage response;
-        try
-        {
-            response = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return (null, "Não deu pra jogar agora. Tenta de novo em instantes.");
-        }
+        var response = await _http.EnviarAsync(request);
+        if (response is null) return (null, "Não deu pra jogar agora. Tenta de novo em instantes.");
 
         using (response)
         {

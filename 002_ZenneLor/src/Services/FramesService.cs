@@ -102,16 +102,8 @@ public class FramesService
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
         request.Content = JsonContent.Create(new Dictionary<string, object?> { ["p_frame_key"] = frameKey });
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return "Não deu pra equipar agora. Tenta de novo em instantes.";
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return "Não deu pra equipar agora. Tenta de novo em instantes.";
 
         // On failure EquippedFrame keeps its previous value.
         if (!response.IsSuccessStatusCode)

@@ -87,15 +87,8 @@ public class InventoryService
         };
 
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
-        HttpResponseMessage response;
-        try
-        {
-            response = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return (null, "Não deu pra usar agora. Tenta de novo em instantes.");
-        }
+        var response = await _http.EnviarAsync(request);
+        if (response is null) return (null, "Não deu pra usar agora. Tenta de novo em instantes.");
 
         using (response)
         {

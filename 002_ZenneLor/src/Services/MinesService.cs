@@ -91,16 +91,8 @@ public class MinesService
         };
 
         request.Headers.Authorization = new("Bearer", auth.AccessToken);
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return "Não deu pra jogar agora. Tenta de novo em instantes.";
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return "Não deu pra jogar agora. Tenta de novo em instantes.";
 
         // A 404 here means the RPC function is not installed in the database, so it gets its own
         // message before the body is read.

@@ -158,16 +158,8 @@ public class PointsService
         };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return "Não deu pra completar agora. Tenta de novo em instantes.";
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return "Não deu pra completar agora. Tenta de novo em instantes.";
         if (!response.IsSuccessStatusCode)
         {
             // The server's error code is turned into a friendly message, or the generic one if the
@@ -206,16 +198,8 @@ public class PointsService
         request.Headers.Authorization = new AuthenticationHeaderValue(
             "Bearer", auth.AccessToken);
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return ("Não deu pra resgatar agora.", 0);
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return ("Não deu pra resgatar agora.", 0);
         if (!response.IsSuccessStatusCode)
         {
             // Credits are reported as 0 whenever a message is returned.
@@ -277,16 +261,8 @@ public class PointsService
         };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return "Não deu pra salvar agora. Tenta de novo em instantes.";
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return "Não deu pra salvar agora. Tenta de novo em instantes.";
         if (!response.IsSuccessStatusCode)
         {
             // The error body is not read here; on failure AutoBoostEnabled keeps its old value.

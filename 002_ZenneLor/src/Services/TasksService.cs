@@ -70,16 +70,8 @@ public class TasksService
         request.Content = JsonContent.Create(
             new { p_reward = reward, p_max_slots = maxSlots, p_duration_hours = durationHours, p_task_type = TaskKinds.ToDbValue(requirement) });
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return "Não deu pra completar agora. Tenta de novo em instantes.";
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return "Não deu pra completar agora. Tenta de novo em instantes.";
         // Only creation maps 404 to a setup message. This check must come before the success
         // check, or the 404 would go to ExtractErrorAsync.
         if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
@@ -113,16 +105,8 @@ public class TasksService
 
         // Here a 404 gets no special case and goes through ExtractErrorAsync like any other
         // failure.
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return "Não deu pra completar agora. Tenta de novo em instantes.";
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return "Não deu pra completar agora. Tenta de novo em instantes.";
         if (!response.IsSuccessStatusCode)
         {
             return await ExtractErrorAsync(response, AcceptErrorMessages);
@@ -142,16 +126,8 @@ public class TasksService
         using var request = new HttpRequestMessage(HttpMethod.Post, "/rest/v1/rpc/get_tasks_dashboard");
         request.Headers.Authorization = new("Bearer", auth.AccessToken);
 
-        HttpResponseMessage sent;
-        try
-        {
-            sent = await _http.SendAsync(request);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-        {
-            return;
-        }
-        using var response = sent;
+        using var response = await _http.EnviarAsync(request);
+        if (response is null) return;
         if (!response.IsSuccessStatusCode)
         {
             return;

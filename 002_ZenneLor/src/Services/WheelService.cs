@@ -74,15 +74,8 @@ public class WheelService
         };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.AccessToken);
 
-        HttpResponseMessage response;
-        try
-        {
-            response = await _http.SendAsync(request);
-        }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
-        {
-            return (null, "Não deu pra girar agora. Tenta de novo em instantes.");
-        }
+        var response = await _http.EnviarAsync(request);
+        if (response is null) return (null, "Não deu pra girar agora. Tenta de novo em instantes.");
 
         using (response)
         {
