@@ -29,11 +29,8 @@ public class Inventario : ComponentBase, IDisposable
     [Inject] private InventoryService Inventory { get; set; } = null!;
 
     /// <summary>
-    /// Id of the item being redeemed, or null when none is. It disables and relabels only that
-    /// item's button.
+    /// Ids of the items being redeemed. Each disables and relabels only that item's button.
     /// </summary>
-    private long? _usando;
-    // Ids of every item whose redemption is still running.
     private readonly HashSet<long> _emUso = new();
     private string? _error;
 
@@ -202,7 +199,7 @@ public class Inventario : ComponentBase, IDisposable
         }
         else
         {
-            var usando = _usando == item.Id || _emUso.Contains(item.Id);
+            var usando = _emUso.Contains(item.Id);
             builder.OpenElement(42, "button");
             builder.AddAttribute(43, "type", "button");
             builder.AddAttribute(44, "class", "inv-card__button");
@@ -238,7 +235,6 @@ public class Inventario : ComponentBase, IDisposable
     {
         // The event callback re-renders at the first await, so the button already shows "Usando…"
         // and the old error is gone while the request runs.
-        _usando = item.Id;
         _emUso.Add(item.Id);
         _error = null;
         // RedeemAsync returns the error text to show, or null on success.
@@ -246,7 +242,6 @@ public class Inventario : ComponentBase, IDisposable
         if (erro is not null) _error = erro;
         // Cleared whether redemption succeeded or failed, so the button is enabled again.
         _emUso.Remove(item.Id);
-        _usando = null;
         StateHasChanged();
     }
 
