@@ -63,12 +63,14 @@ public class ShellTests
 
     // Job: Shell (periodic refresh): pass 5, 10, ... reads the account group (check-in among it), and
     // only pass 30 also reads frames and cosmetics. The loop waits a minute between passes, so the
-    // passes are run directly through MainLayout's own AtualizarAsync.
+    // passes are run directly through MainLayout's own AtualizarAsync. A read that gets no answer
+    // while loading (the balance here) does not stop the rest of the load.
     [Fact]
     public async Task AtualizacaoPeriodica_ContaACada5VoltasMoldurasACada30()
     {
         var rede = new RedeObservada();
         using var app = await NoShell.NovoMembroAsync(rede: rede);
+        rede.SemResposta.Add("/rest/v1/user_points");
         var shell = app.Render<MainLayout>();
         shell.WaitForElement("nav.sidebar", NoShell.Espera);
         shell.WaitForAssertion(() => Assert.NotNull(app.Servico<TierService>().Impulso), NoShell.Espera);
@@ -259,6 +261,8 @@ sealed class RedeObservada : DelegatingHandler
 {
     readonly List<string> _chamadas = [];
     public Dictionary<string, string> Respostas { get; } = [];
+    /// <summary>Paths whose requests get no answer, as with the network down.</summary>
+    public HashSet<string> SemResposta { get; } = [];
 
     /// <summary>The paths called since the last call, in order.</summary>
     public List<string> Tirar()
@@ -270,6 +274,7 @@ sealed class RedeObservada : DelegatingHandler
     {
         var caminho = pedido.RequestUri!.AbsolutePath;
         lock (_chamadas) _chamadas.Add(caminho);
+        if (SemResposta.Contains(caminho)) return Task.FromException<HttpResponseMessage>(new HttpRequestException("sem rede"));
         return Respostas.TryGetValue(caminho, out var corpo)
             ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(corpo, Encoding.UTF8, "application/json") })
             : base.SendAsync(pedido, cancelar);

@@ -517,12 +517,12 @@ public class MainLayout : LayoutComponentBase, IDisposable
         _appDataStarted = true;
 
         // Primeiro o status do codigo e da Twitch, depois os canais.
-        await Auth.CheckInviteStatusAsync();
-        await Twitch.RefreshStatusAsync(Auth);
+        await TentarAsync(() => Auth.CheckInviteStatusAsync());
+        await TentarAsync(() => Twitch.RefreshStatusAsync(Auth));
 
         // Channels load before the tray check below, so a window that started hidden mutes
         // channels that already exist.
-        await Store.InitializeAsync();
+        await TentarAsync(() => Store.InitializeAsync());
 
         // Se o app ja abriu escondido na bandeja, os canais ficam mudos e as
         // consultas pausadas.
@@ -532,20 +532,20 @@ public class MainLayout : LayoutComponentBase, IDisposable
             PausarConsultas(escondido: true);
         }
 
-        // These awaits are not wrapped in TentarAsync, so a call that throws ends the sequence
-        // there, and the periodic refresh below is not started for that load.
-        await Conta.VerificarAsync(Auth);
-        await Points.InitializeAsync(Auth);
-        await Referral.InitializeAsync(Auth);
-        await Account.InitializeAsync(Auth);
-        await Presence.InitializeAsync(Auth);
-        await Checkin.InitializeAsync(Auth);
-        await Frames.InitializeAsync(Auth);
-        await Cosmeticos.RefreshAsync(Auth);
-        await Subs.InitializeAsync(Auth);
-        await Events.InitializeAsync(Auth);
-        await Avisos.RefreshAsync(Auth);
-        await Tiers.RefreshAsync(Auth);
+        // Each read is wrapped in TentarAsync, so a call that throws (no network) stops only itself;
+        // the rest still loads and the periodic refresh below still starts.
+        await TentarAsync(() => Conta.VerificarAsync(Auth));
+        await TentarAsync(() => Points.InitializeAsync(Auth));
+        await TentarAsync(() => Referral.InitializeAsync(Auth));
+        await TentarAsync(() => Account.InitializeAsync(Auth));
+        await TentarAsync(() => Presence.InitializeAsync(Auth));
+        await TentarAsync(() => Checkin.InitializeAsync(Auth));
+        await TentarAsync(() => Frames.InitializeAsync(Auth));
+        await TentarAsync(() => Cosmeticos.RefreshAsync(Auth));
+        await TentarAsync(() => Subs.InitializeAsync(Auth));
+        await TentarAsync(() => Events.InitializeAsync(Auth));
+        await TentarAsync(() => Avisos.RefreshAsync(Auth));
+        await TentarAsync(() => Tiers.RefreshAsync(Auth));
 
         // Started last, so the first periodic pass comes one interval after loading has finished.
         ComecarAtualizacaoPeriodica();
